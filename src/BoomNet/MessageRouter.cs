@@ -179,7 +179,7 @@ public sealed class MessageRouter
                 }
                 break;
             }
-            case ConnectionState.TimedOut:
+            case ConnectionState.Failed:
             case ConnectionState.Disconnected:
             {
                 _ready.Remove(info.ConnectionId);
