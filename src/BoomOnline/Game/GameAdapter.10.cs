@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BoomOnline.Net;
-using BoomOnline.Net.Messages;
 using FMOD.Studio;
 using FMODUnity;
 using HarmonyLib;

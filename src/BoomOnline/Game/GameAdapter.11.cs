@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text;
 using HarmonyLib;
 using UnityEngine;
-using BoomOnline.Net;
 
 namespace BoomOnline.Game
 {

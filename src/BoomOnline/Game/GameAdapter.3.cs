@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BoomOnline.Net;
-using BoomOnline.Protocol;
 using BoomOnline.Slots;
-using BoomOnline.Sync;
 using UnityEngine;
 
 namespace BoomOnline.Game

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
-using BoomOnline.Core;
-using BoomOnline.Net;
 using DG.Tweening;
 using FMODUnity;
 using HarmonyLib;

@@ -5,7 +5,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Rewired;
 using UnityEngine;
-using BoomOnline.Net.Messages;
 
 namespace BoomOnline.Game
 {

@@ -439,7 +439,7 @@ namespace BoomOnline.Game
 
             var gm = GameManager.Instance;
 
-            if (msg.Kind == RespawnKind.Revive)
+            if (msg.Kind == (byte)AliveKind.Revive)
             {
                 // Removes any pre-evaporation mark, because a revive keeps the body and must not
                 // skip a later evaporate.

@@ -17,7 +17,7 @@ namespace BoomOnline.Game
             {
                 Player p = FindPlayer(playerIdx);
                 if (p == null) return;
-                if (kind == ShieldFxKind.Activate)
+                if (kind == ShieldFxKind.On)
                 {
                     Singleton<AudioManager>.Instance.PlayOneShotAttached("event:/powerups/shield_on", p.gameObject);
                     return;

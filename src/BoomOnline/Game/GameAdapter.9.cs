@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using BoomOnline.Stats;
 using UnityEngine;
 
 namespace BoomOnline.Game;
@@ -259,6 +258,15 @@ public sealed partial class GameAdapter {
             if (captured.Type == cellTypeIce) RemovePredictIceNear(captured.X, captured.Y, captured.Radius);
             ScheduleClientFx(() => PlayIceCellRemoved(captured));
         }
+    }
+
+    // The client's replay of a relayed cell, through the same CellManager calls the host captured.
+    private static void PlayIceCellAdded(CellAdd add) {
+        Singleton<CellManager>.Instance?.SetCellType((CellManager.CellType)add.Type, add.Duration, new Vector2(add.X, add.Y));
+    }
+
+    private static void PlayIceCellRemoved(CellRemove remove) {
+        Singleton<CellManager>.Instance?.ExtinguishCellsAt(new Vector2(remove.X, remove.Y), (CellManager.CellType)remove.Type, true, remove.Radius);
     }
 
     private void RemovePredictIceNear(float x, float y, byte radius) {

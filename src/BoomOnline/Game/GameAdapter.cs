@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using BoomOnline.Protocol;
 using BoomOnline.UI;
 
 namespace BoomOnline.Game;
@@ -257,15 +256,6 @@ public sealed partial class GameAdapter
     readonly List<Vector2> _slamLocal = new();
     readonly List<float>   _slamLocalAt = new();
 
-    static readonly System.Reflection.MethodInfo? IsLevelDisabledMethod =
-        typeof(LevelManager).GetMethod("IsLevelDisabled",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-    static readonly AccessTools.FieldRef<WobblyObstacle, bool> WobblyAtRestRef =
-        AccessTools.FieldRefAccess<WobblyObstacle, bool>("_isAtRestPosition");
-    static readonly AccessTools.FieldRef<Plant, bool> PlantIsCutRef =
-        AccessTools.FieldRefAccess<Plant, bool>("_isCut");
-    static readonly AccessTools.FieldRef<LevelManager, float> ShrinkTimerRef =
-        AccessTools.FieldRefAccess<LevelManager, float>("_shrinkTimer");
 
     readonly Collider2D[] _plantTiltHits = new Collider2D[8];
 

@@ -1,0 +1,311 @@
+// Stand-in for the game: its actors (Actor, Player, Decoy) and their input, with only what BoomOnline calls.
+// Plain state holders: nothing moves, collides or scores by itself. Methods the mod patches are NoInlining.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using FMOD.Studio;
+using UnityEngine;
+
+public class Actor : MonoBehaviour
+{
+    public enum ActorState { Normal, Alive = Normal, Standing, dying, Dead, Respawning, Disabled }
+    public enum DeathType { Disc, Melee, Blunt, Slice, Impale, OnFire, Electrocute, Expire, OutOfBounds }
+    public enum KillerType { Disc, GoldenDisc, Melee, Shield, OnFire, Electrocute, Impale, Other }
+
+    public static float reviveDuration = 3f;
+
+    public ActorState actorState;
+    public int playerID;
+    public Character? character;
+    public Vector2 velocity;
+    public Vector2 velocityStored;
+    public float meleeTimer;
+    public bool IsShielded;
+    public bool IsStunned;
+    public DeathType lastDeathType;
+
+    private bool _isDashing;
+    private bool _isInvlunerable;
+    private float pushStunDuration;
+    private float showOffDuration;
+    private Vector2 lastInputMove;
+    private ParticleSystem? onFirePFX;
+    private EventInstance fireAudioLoop;
+    private bool isSlimeTiming;
+    private float freezeTimer;
+    private float speedLimit;
+    private static float slimeDuration = 3f;
+    private static float slimeBuffer = 0.5f;
+
+    public bool IsDashing { get => _isDashing; set => _isDashing = value; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void Die(DeathType deathType)
+    {
+        lastDeathType = deathType;
+        actorState = ActorState.Dead;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Evaporate() => gameObject.SetActive(false);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDamageColliderTriggered(Collider2D collider) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void OnDamageColliderStay(Collider2D collider) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void OnMeleeColliderTriggered(Collider2D collider) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CollisionEnter2D(Vector2 normal, Collider2D collider) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void OnTriggerEnter2D(Collider2D collider) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void OnTriggerStay2D(Collider2D collider) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CreateImpactLine(Vector3 position) { }
+
+    private void ToggleFire(bool onFire, bool playSound) { }
+
+    private void Freeze() => freezeTimer = slimeDuration;
+}
+
+public class Player : Actor
+{
+    public int team;
+    public PlayerInput? playerInput;
+    public InterpolatedTransform? interpolatedTransform;
+    public AlertBar? alertBar;
+    public Collider2D? physicsCollider;
+    public Collider2D? pickupCollider;
+    public Collider2D? deathCollider;
+    public float physicsColliderRadius = 0.5f;
+    public LayerMask playerLayer;
+    public ParticleSystem? dashTrail;
+    public ParticleSystem? skullPFX;
+    public ParticleSystem? revivingPFX;
+    public GameObject? shadow;
+    public PowerupType activePowerup;
+    public List<PowerupType> powerupHistory = new();
+    public List<MatchAward> awards = new();
+    public int HasDiscs;
+    public List<Disc> thrownDiscs = new();
+    public int pendingDiscs;
+    public bool hasCreatedDecoy;
+    public bool isOnFire;
+    public bool IsFrozen;
+    public bool IsSlimed;
+    public bool IsInvulnerable;
+    public bool IsAiming;
+    public bool isSpawningIn;
+    public bool isShowingOff;
+    public bool canWalk = true;
+    public bool isCoolingAttack;
+    public bool gettingRevivedThisFrame;
+    public int attacksLeft = 1;
+    public float attackCooldownTimer;
+    public float aimTimer;
+    public float aimPower;
+    public float retrieveCharge;
+    public float reviveTimer;
+    public float fireDistance;
+    public float slimeTimer;
+    public Actor? killer;
+    public KillerType killerType;
+    public Actor? fireOwner;
+    private float timeSinceLastSkullPFX;
+    private float retrieveChargeDuration = 1f;
+    private Collider2D? shieldCollider;
+    private Component? reviveTimeUI;
+    private EventInstance reviveSFXInstance;
+
+    public void SetKiller(Actor killer, KillerType killerType, float delay = 0f)
+    {
+        this.killer = killer;
+        this.killerType = killerType;
+    }
+
+    public bool IsInLineOfSight(Vector3 position) => true;
+
+    public bool IsPositionOverHazard(Vector3 position) => false;
+
+    public void PickUpDisc(Collider2D discCollider) => HasDiscs++;
+
+    public void PickUpMiniDisc(Collider2D discCollider) => HasDiscs++;
+
+    public void DisableColliders() { }
+
+    public void Aim() => IsAiming = true;
+
+    public void StopAiming()
+    {
+        IsAiming = false;
+        aimTimer = 0f;
+    }
+
+    public void StartPowerup(PowerupType powerup)
+    {
+        activePowerup |= powerup;
+        powerupHistory.Add(powerup);
+    }
+
+    public void StartPushback(Vector2 direction, float duration, float stunDuration) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Die(DeathType deathType) => base.Die(deathType);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Init(int startDiscs, bool respawn, bool spawnNewDisc, bool resetPosition)
+    {
+        actorState = ActorState.Normal;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FixedUpdate() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddReviveTime() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Revive() => actorState = ActorState.Normal;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PushBackNearbyPlayers() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartFall() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Attack() => true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GetDisarmed(Vector3 disarmDirection) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool ThrowDisc() => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CollectPowerup(Powerup powerup) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CreateDecoy() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EmitSkullParticle() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GetReady() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void OnShieldColliderTriggered(Collider2D collider) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void OnShieldColliderStay(Collider2D collider) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartShield(bool playSound) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShieldTakesDamage() { }
+
+    private void StopShield() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Teleport() => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Wave() { }
+}
+
+public class Decoy : Actor
+{
+    public bool IsHidden;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Die(DeathType deathType) => base.Die(deathType);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void FixedUpdate() { }
+}
+
+public class PlayerInput : MonoBehaviour
+{
+    public Player? player;
+    public Vector2 inputMove;
+    public bool inputAttack;
+    public bool inputDash;
+    public bool inputThrow;
+    public bool inputThrowHeld;
+    public bool inputThrowIsBlocked;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartVibration() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetVibration() { }
+}
+
+public class RewiredController : MonoBehaviour
+{
+    public int rewiredID;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+}
+
+public class PlayerAI : MonoBehaviour { }
+
+public class DecoyAI : MonoBehaviour { }
+
+public class DecoyInput : MonoBehaviour { }
+
+public enum CharacterType { None }
+
+public enum HatType { None }
+
+public enum FacialExpression { Normal, Scared, Yelling }
+
+public class Character : MonoBehaviour
+{
+    public CharacterType characterType;
+    public HatType equippedHat;
+    public Color Color = Color.white;
+    public bool IsVisible = true;
+    public bool IsBurnt;
+    public Animator? anim;
+    public FacialExpression facialExpression;
+
+    public bool IsSliced;
+    public Color colorTeamOne = Color.white;
+    public Color colorTeamTwo = Color.white;
+    public FacialExpression idleFace;
+    public FacialExpression victoryFace;
+    public Sprite? lobbySpriteHappy;
+
+    public void SetHat() { }
+
+    public void SetFacialExpression(FacialExpression expression, float duration) => facialExpression = expression;
+
+    public void Slice(Vector3 direction) => IsSliced = true;
+}
+
+public class InterpolatedTransform : MonoBehaviour
+{
+    public void ForgetPreviousTransforms() { }
+}
+
+public class AlertBar : MonoBehaviour
+{
+    public enum AlertType { None, EmoteReady }
+
+    public Player? player;
+    public TMPro.TextMeshProUGUI? text;
+    public AlertType currentAlert;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowAlert(AlertType alertType, float delay, float duration) => currentAlert = alertType;
+}
