@@ -187,7 +187,7 @@ namespace BoomOnline
             SteamMatchmaking.AddRequestLobbyListStringFilter(KeyLooking, "1", ELobbyComparison.k_ELobbyComparisonEqual);
             SteamMatchmaking.AddRequestLobbyListStringFilter(KeyVersion,
                 ProtocolVersion.ToString(CultureInfo.InvariantCulture), ELobbyComparison.k_ELobbyComparisonEqual);
-            SteamMatchmaking.AddRequestLobbyListDistanceFilter(distance);
+            SteamMatchmaking.AddRequestLobbyListDistanceFilter((ELobbyDistanceFilter)distance);
             if (_findResult == null)
                 _findResult = CallResult<LobbyMatchList_t>.Create(OnFindList);
             _findResult.Set(SteamMatchmaking.RequestLobbyList());

@@ -716,9 +716,9 @@ namespace BoomOnline
             if (_qmSearchTimer > 0f || _qmSearchInFlight || _room.Busy) return;
             _qmSearchTimer = QmSearchIntervalSeconds;
             // Nearer passes first; from the third search on the search stays at the widest distance.
-            var dist = _qmSearchPass == 0 ? RoomSearchDistance.NearestClosest
-                     : _qmSearchPass == 1 ? RoomSearchDistance.FarthestClosest
-                     : RoomSearchDistance.FarthestFar;
+            var dist = _qmSearchPass == 0 ? RoomSearchDistance.Close
+                     : _qmSearchPass == 1 ? RoomSearchDistance.Default
+                     : RoomSearchDistance.Far;
             _qmSearchPass++;
             _qmSearchInFlight = true;
             _room.FindLooking(dist, (rooms, err) =>
