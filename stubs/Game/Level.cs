@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class LevelAsset : ScriptableObject
+public class LevelAsset : Object
 {
     public enum Complexity { Practice, Easy, Normal }
 

@@ -149,7 +149,7 @@ public class UIMenuRoundEnd : UIMenuBase
     public UnityEngine.UI.Button? replayButton;
     public GameObject? quitButton;
     private CanvasGroup? canvasGroup;
-    private UnityEngine.UI.RawImage? replayScreen;
+    private UIReplayScreen? replayScreen;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Init() { }
@@ -166,6 +166,11 @@ public class UIMenuRoundEnd : UIMenuBase
         Singleton<UIManager>.Instance?.PopMenu(true);
         yield break;
     }
+}
+
+public class UIReplayScreen : MonoBehaviour
+{
+    public Texture? texture { get; set; }
 }
 
 public class UIMenuMatchEnd : UIMenuBase
