@@ -14,6 +14,121 @@ public class UIManager : Singleton<UIManager>
     private readonly List<UIMenuBase> menus = new();
     private Rewired.Player? masterPlayer;
 
+    protected override void Awake()
+    {
+        base.Awake();
+        BuildStockMenus();
+    }
+
+    // The stock menus as the plainest hierarchy of named objects: no art, no scenes. Each starts
+    // closed; PushMenu opens it.
+    private void BuildStockMenus()
+    {
+        AddMenu<UIMenuMain>(UIMenuBase.MenuType.Main, "MAIN MENU");
+
+        UIMenuBase options = AddMenu<UIMenuBase>(UIMenuBase.MenuType.Options, "OPTIONS");
+        Transform optionsList = Node(options.transform, "Wrapper/OptionsHome/Scroll View/Viewport/Content");
+        UISliderButtonNoLocalization pill = Node(optionsList, "SliderPill").gameObject.AddComponent<UISliderButtonNoLocalization>();
+        pill.gameObject.AddComponent<UnityEngine.UI.Image>();
+        pill.gameObject.AddComponent<UIHelperText>();
+        pill.text = Text(pill.transform, "Text", "");
+        pill.leftArrow = Node(pill.transform, "ARW_Left").gameObject.AddComponent<UIArrow>();
+        pill.rightArrow = Node(pill.transform, "ARW_Right").gameObject.AddComponent<UIArrow>();
+
+        UIMenuLobby lobby = AddMenu<UIMenuLobby>(UIMenuBase.MenuType.Lobby, "LOBBY");
+        lobby.headerTitle = lobby.transform.Find("Wrapper/Header/Title")!.GetComponent<TMPro.TextMeshProUGUI>();
+        Transform rows = Node(lobby.transform, "Wrapper/Content");
+        lobby.uiPlayers = new UILobbyPlayer[4];
+        for (int i = 0; i < lobby.uiPlayers.Length; i++)
+        {
+            UILobbyPlayer row = Node(rows, "UIPlayer" + i).gameObject.AddComponent<UILobbyPlayer>();
+            row.SetupUIPlayer(i);
+            Node(row.transform, "Circle").gameObject.AddComponent<UnityEngine.UI.Image>();
+            Node(row.transform, "Icon").gameObject.AddComponent<UIPlayerIcon>().SetPlayer(i, PlayerType.Human);
+            lobby.uiPlayers[i] = row;
+        }
+
+        AddMenu<UIMenuMatchSettings>(UIMenuBase.MenuType.MatchSettings, "MATCH SETTINGS");
+
+        UIMenuPause pause = AddMenu<UIMenuPause>(UIMenuBase.MenuType.Pause, "PAUSED");
+        Button(pause.transform, "Wrapper/Content/BTN_Resume", "RESUME").onClick.AddListener(() => PopMenu(true));
+        Button(pause.transform, "Wrapper/Content/BTN_QuitMatch", "QUIT MATCH").onClick.AddListener(pause.UIResponse_Quit);
+
+        UIMenuAlert alert = AddMenu<UIMenuAlert>(UIMenuBase.MenuType.Alert, "ALERT");
+        alert.header = alert.transform.Find("Wrapper/Header/Title")!.GetComponent<TMPro.TextMeshProUGUI>();
+        alert.background = alert.transform.Find("Background")!.GetComponent<UnityEngine.UI.Image>();
+        Prompt(alert.transform, "Wrapper/Header/ContinuePrompt", "CONTINUE");
+
+        UIMenuRoundEnd roundEnd = AddMenu<UIMenuRoundEnd>(UIMenuBase.MenuType.RoundEnd, "ROUND OVER");
+        roundEnd.content = Node(roundEnd.transform, "Wrapper/Content").gameObject.AddComponent<Canvas>();
+        roundEnd.warmUpMessage = Text(roundEnd.transform, "Wrapper/Content/WarmUpMessage", "").transform;
+        roundEnd.continueButton = Button(roundEnd.transform, "Wrapper/Footer/BTN_Continue", "CONTINUE");
+        roundEnd.continueButton.onClick.AddListener(roundEnd.UIResponse_Continue);
+        roundEnd.replayButton = Button(roundEnd.transform, "Wrapper/Footer/BTN_Replay", "REPLAY");
+        roundEnd.quitButton = Button(roundEnd.transform, "Wrapper/Footer/BTN_Quit", "QUIT").gameObject;
+        roundEnd.continueSpinner = Node(roundEnd.transform, "Wrapper/Footer/ContinueSpinner").gameObject;
+
+        UIMenuMatchEnd matchEnd = AddMenu<UIMenuMatchEnd>(UIMenuBase.MenuType.MatchEnd, "MATCH OVER");
+        Button(matchEnd.transform, "Wrapper/Footer/BTN_Rematch", "REMATCH").onClick.AddListener(matchEnd.UIResponse_Rematch);
+        Button(matchEnd.transform, "Wrapper/Footer/BTN_Quit", "QUIT").onClick.AddListener(matchEnd.UIResponse_Quit);
+
+        UIMenuRoundTitles titles = AddMenu<UIMenuRoundTitles>(UIMenuBase.MenuType.RoundTitles, "");
+        titles.titleRoot = titles.transform.Find("Wrapper/Header");
+        titles.titleSequence = new DG.Tweening.Sequence();
+    }
+
+    private T AddMenu<T>(UIMenuBase.MenuType menuType, string title) where T : UIMenuBase
+    {
+        var go = new GameObject(menuType + "Menu");
+        go.SetActive(false);
+        go.transform.SetParent(transform, false);
+        T menu = go.AddComponent<T>();
+        menu.MenuID = menuType;
+        Node(go.transform, "Background").gameObject.AddComponent<UnityEngine.UI.Image>();
+        Text(go.transform, "Wrapper/Header/Title", title);
+        Prompt(go.transform, "Wrapper/Footer/BackPrompt", "BACK");
+        Prompt(go.transform, "Wrapper/Footer/SelectPrompt", "SELECT");
+        menus.Add(menu);
+        return menu;
+    }
+
+    // Finds or makes the child at a slash-separated path.
+    private static Transform Node(Transform parent, string path)
+    {
+        foreach (string name in path.Split('/'))
+        {
+            Transform? child = parent.Find(name);
+            if (child == null)
+            {
+                child = new GameObject(name).transform;
+                child.SetParent(parent, false);
+            }
+            parent = child;
+        }
+        return parent;
+    }
+
+    private static TMPro.TextMeshProUGUI Text(Transform parent, string path, string text)
+    {
+        var label = Node(parent, path).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        label.text = text;
+        return label;
+    }
+
+    private static UnityEngine.UI.Button Button(Transform parent, string path, string label)
+    {
+        Transform node = Node(parent, path);
+        Text(node, "Text", label);
+        return node.gameObject.AddComponent<UnityEngine.UI.Button>();
+    }
+
+    private static void Prompt(Transform parent, string path, string label)
+    {
+        Transform node = Node(parent, path);
+        node.gameObject.AddComponent<ButtonPrompt>().action = label;
+        Text(node, "Label", label);
+    }
+
     public void RegisterMenu(UIMenuBase menu) => menus.Add(menu);
 
     public UIMenuBase? GetMenu(UIMenuBase.MenuType menuType) => menus.Find(m => m.MenuID == menuType);
@@ -62,8 +177,8 @@ public class UIManager : Singleton<UIManager>
     public void QuitMatch()
     {
         while (menuStack.Count > 0) PopMenu(false);
-        UIMenuBase? lobby = GetMenu(UIMenuBase.MenuType.Lobby);
-        if (lobby != null) PushMenu(lobby, false);
+        UIMenuBase? main = GetMenu(UIMenuBase.MenuType.Main);
+        if (main != null) PushMenu(main, false);
     }
 
     public IEnumerator WaitForMatchStartThenClose(UIMenuBase? menuAfter, bool fadeOut)
