@@ -60,6 +60,12 @@ namespace BepInEx
     }
 }
 
+namespace BepInEx.Configuration
+{
+    // BoomOnline imports this namespace and calls nothing in it.
+    public class ConfigFile { }
+}
+
 namespace BepInEx.Logging
 {
     public class ManualLogSource

@@ -268,6 +268,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true)!;
+            if (c is INeedsRectTransform && transform is not RectTransform) UseRectTransform();
             Attach(c);
             if (c is MonoBehaviour mb && activeInHierarchy) mb.ActiveChanged(true);
             return c;
@@ -277,6 +278,22 @@ namespace UnityEngine
         {
             c.Owner = this;
             Components.Add(c);
+        }
+
+        // UI components turn the object's Transform into a RectTransform in the same place of the
+        // hierarchy, as the engine does.
+        private void UseRectTransform()
+        {
+            var old = transform;
+            var rect = new RectTransform
+            {
+                Owner = this, ParentRaw = old.ParentRaw, Children = old.Children,
+                localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale,
+            };
+            if (old.ParentRaw != null) old.ParentRaw.Children[old.ParentRaw.Children.IndexOf(old)] = rect;
+            foreach (var child in rect.Children) child.ParentRaw = rect;
+            Components[0] = rect;
+            old.MarkDestroyed();
         }
 
         internal void RemoveComponent(Component c)
@@ -341,6 +358,9 @@ namespace UnityEngine
             return default;
         }
     }
+
+    // Marks the UI components that need a RectTransform.
+    internal interface INeedsRectTransform { }
 
     public class Component : Object
     {
@@ -544,7 +564,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform? ParentRaw;
         internal List<Transform> Children = new List<Transform>();
@@ -558,8 +578,6 @@ namespace UnityEngine
         public int childCount => Children.Count;
 
         public Transform GetChild(int index) => Children[index];
-
-        public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
 
         public void SetParent(Transform? p, bool worldPositionStays)
         {

@@ -9,7 +9,7 @@ namespace UnityEngine
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
-    public sealed class Canvas : Behaviour
+    public sealed class Canvas : Behaviour, INeedsRectTransform
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
@@ -56,7 +56,7 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : UIBehaviour { }
 
-    public abstract class Graphic : UIBehaviour
+    public abstract class Graphic : UIBehaviour, INeedsRectTransform
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
@@ -78,7 +78,7 @@ namespace UnityEngine.UI
         public Selectable? selectOnDown { get; set; }
     }
 
-    public class Selectable : UIBehaviour
+    public class Selectable : UIBehaviour, INeedsRectTransform
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
 
@@ -94,7 +94,7 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
 
-    public class LayoutElement : UIBehaviour
+    public class LayoutElement : UIBehaviour, INeedsRectTransform
     {
         public bool ignoreLayout { get; set; }
         public float minWidth { get; set; } = -1f;
@@ -103,7 +103,7 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1f;
     }
 
-    public abstract class HorizontalOrVerticalLayoutGroup : UIBehaviour
+    public abstract class HorizontalOrVerticalLayoutGroup : UIBehaviour, INeedsRectTransform
     {
         public TextAnchor childAlignment { get; set; }
         public float spacing { get; set; }
