@@ -67,6 +67,10 @@ namespace UnityEngine
             Names.Add(layerName);
             return Names.Count - 1;
         }
+
+        public int value { get; set; }
+
+        public static implicit operator int(LayerMask mask) => mask.value;
     }
 
     public static class Physics2D
@@ -103,6 +107,8 @@ namespace UnityEngine
         public void Stop() => isPlaying = false;
 
         public void Emit(int count) { }
+
+        public void Clear() { }
 
         public struct MainModule
         {
