@@ -42,8 +42,8 @@ public class UIManager : Singleton<UIManager>
         for (int i = 0; i < lobby.uiPlayers.Length; i++)
         {
             UILobbyPlayer row = Node(rows, "UIPlayer" + i).gameObject.AddComponent<UILobbyPlayer>();
-            row.SetupUIPlayer(i);
             Node(row.transform, "Circle").gameObject.AddComponent<UnityEngine.UI.Image>();
+            row.SetupUIPlayer(i);
             Node(row.transform, "Icon").gameObject.AddComponent<UIPlayerIcon>().SetPlayer(i, PlayerType.Human);
             lobby.uiPlayers[i] = row;
         }
@@ -341,6 +341,8 @@ public class UIMenuLobby : UIMenuBase
     public UILobbyPlayer[] uiPlayers = new UILobbyPlayer[0];
     public UICharacterGridCell[] characterGridCells = new UICharacterGridCell[0];
     public TMPro.TextMeshProUGUI? headerTitle;
+    private DG.Tweening.Tween? uiPlayersScaleTweener;
+    private DG.Tweening.Tween? uiPlayersYPosTweener;
 
     public void ResetAllPlayers()
     {
@@ -411,7 +413,7 @@ public class UIPlayer : MonoBehaviour
     public Character? character;
     public int team;
     public Rewired.Player? rewiredPlayer;
-    private UnityEngine.UI.Image? circle;
+    protected UnityEngine.UI.Image? circle;
 
     private void SetCharacterModel(Character? character) => this.character = character;
 }
@@ -429,7 +431,11 @@ public class UILobbyPlayer : UIPlayer
     public Sprite? circleSpriteDashed;
     public UIHatNavigation? hatNavigation;
 
-    public void SetupUIPlayer(int index) => playerID = index;
+    public void SetupUIPlayer(int index)
+    {
+        playerID = index;
+        circle = transform.Find("Circle")?.GetComponent<UnityEngine.UI.Image>();
+    }
 
     public void SetTeam(int team) => this.team = team;
 
