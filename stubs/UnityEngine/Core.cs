@@ -265,7 +265,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true)!;
             if (c is INeedsRectTransform && transform is not RectTransform) UseRectTransform();
@@ -315,7 +315,7 @@ namespace UnityEngine
 
         public T? GetComponent<T>() => (T?)(object?)GetComponent(typeof(T));
 
-        public Component? GetComponent(Type type)
+        internal Component? GetComponent(Type type)
         {
             foreach (var c in Components)
                 if (type.IsInstanceOfType(c)) return c;
@@ -376,8 +376,6 @@ namespace UnityEngine
 
         public T? GetComponent<T>() => Owner.GetComponent<T>();
 
-        public Component? GetComponent(Type type) => Owner.GetComponent(type);
-
         public T? GetComponentInChildren<T>() => Owner.GetComponentInChildren<T>(false);
 
         public T? GetComponentInChildren<T>(bool includeInactive) => Owner.GetComponentInChildren<T>(includeInactive);
@@ -411,12 +409,12 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool Awoken, Started, Enabled;
+        internal bool Awoken, Started, EnableSent;
         internal List<Coroutine> Routines = new List<Coroutine>();
 
         internal override void ResetForClone()
         {
-            Awoken = Started = Enabled = false;
+            Awoken = Started = EnableSent = false;
             Routines = new List<Coroutine>();   // a copy starts without the original's coroutines
         }
 
@@ -431,11 +429,11 @@ namespace UnityEngine
                     PlayerLoop.Call(this, "Awake");
                     if (Destroyed || !gameObject.activeInHierarchy) return;
                 }
-                if (enabled && !Enabled) { Enabled = true; PlayerLoop.Call(this, "OnEnable"); }
+                if (enabled && !EnableSent) { EnableSent = true; PlayerLoop.Call(this, "OnEnable"); }
             }
             else
             {
-                if (Enabled) { Enabled = false; PlayerLoop.Call(this, "OnDisable"); }
+                if (EnableSent) { EnableSent = false; PlayerLoop.Call(this, "OnDisable"); }
                 StopAllCoroutines();
             }
         }
@@ -443,13 +441,13 @@ namespace UnityEngine
         internal void EnabledChanged()
         {
             if (!Awoken || !gameObject.activeInHierarchy) return;
-            if (enabled && !Enabled) { Enabled = true; PlayerLoop.Call(this, "OnEnable"); }
-            else if (!enabled && Enabled) { Enabled = false; PlayerLoop.Call(this, "OnDisable"); }
+            if (enabled && !EnableSent) { EnableSent = true; PlayerLoop.Call(this, "OnEnable"); }
+            else if (!enabled && EnableSent) { EnableSent = false; PlayerLoop.Call(this, "OnDisable"); }
         }
 
         internal void Destroying()
         {
-            if (Enabled) { Enabled = false; PlayerLoop.Call(this, "OnDisable"); }
+            if (EnableSent) { EnableSent = false; PlayerLoop.Call(this, "OnDisable"); }
             StopAllCoroutines();
             if (Awoken) PlayerLoop.Call(this, "OnDestroy");
             PlayerLoop.Behaviours.Remove(this);

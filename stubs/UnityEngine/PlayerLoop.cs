@@ -27,13 +27,17 @@ namespace UnityEngine
             foreach (var mb in Behaviours.ToArray())
                 if (!mb.Started && Runs(mb)) { mb.Started = true; Call(mb, "Start"); }
 
-            _fixedAccumulator += Time.deltaTime;
+            // Fixed steps see deltaTime = fixedDeltaTime; a backlog beyond 8 steps is dropped.
+            float frameDelta = Time.deltaTime;
+            _fixedAccumulator += frameDelta;
+            Time.deltaTime = Time.fixedDeltaTime;
             for (int steps = 0; _fixedAccumulator >= Time.fixedDeltaTime && steps < 8; steps++)
             {
                 _fixedAccumulator -= Time.fixedDeltaTime;
                 Each("FixedUpdate");
             }
             if (_fixedAccumulator >= Time.fixedDeltaTime) _fixedAccumulator = 0f;
+            Time.deltaTime = frameDelta;
 
             Each("Update");
             foreach (var mb in Behaviours.ToArray())
