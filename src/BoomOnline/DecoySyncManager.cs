@@ -37,10 +37,10 @@ namespace BoomOnline
             _router = router ?? throw new ArgumentNullException(nameof(router));
             _isHost = isHost;
             _now = now;
-            router.Register<DecoySpawnRequest>(MessageType.DecoySpawnRequest, Channel.Events);
-            router.Register<DecoySpawned>(MessageType.DecoySpawned, Channel.Events);
-            router.Register<DecoySnapshot>(MessageType.DecoySnapshot, Channel.State);
-            router.Register<DecoyDespawned>(MessageType.DecoyDespawned, Channel.Events);
+            router.Register<DecoySpawnRequest>(MsgId.DecoySpawnRequest, Channel.Events);
+            router.Register<DecoySpawned>(MsgId.DecoySpawned, Channel.Events);
+            router.Register<DecoySnapshot>(MsgId.DecoySnapshot, Channel.State);
+            router.Register<DecoyDespawned>(MsgId.DecoyDespawned, Channel.Events);
 
             if (isHost)
             {

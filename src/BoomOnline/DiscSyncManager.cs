@@ -30,16 +30,16 @@ namespace BoomOnline {
             _isHost = isHost;
             _log = log;
             _now = now;
-            router.Register<ThrowEvent>((ushort)MsgType.Throw, Channel.Events);
-            router.Register<DiscSpawned>((ushort)MsgType.DiscSpawned, Channel.Events);
-            router.Register<DiscSnapshot>((ushort)MsgType.DiscSnapshot, Channel.State);
-            router.Register<DiscDespawned>((ushort)MsgType.DiscDespawned, Channel.Events);
-            router.Register<DiscCount>((ushort)MsgType.DiscCount, Channel.Events);
-            router.Register<DiscImpact>((ushort)MsgType.DiscImpact, Channel.Events);
-            router.Register<DiscBounce>((ushort)MsgType.DiscBounce, Channel.Events);
-            router.Register<CellSync>((ushort)MsgType.CellSync, Channel.Events);
-            router.Register<MultiBurstFx>((ushort)MsgType.MultiBurstFx, Channel.Events);
-            router.Register<TeleportDisc>((ushort)MsgType.TeleportDisc, Channel.Events);
+            router.Register<ThrowEvent>(MsgId.ThrowEvent, Channel.Events);
+            router.Register<DiscSpawned>(MsgId.DiscSpawned, Channel.Events);
+            router.Register<DiscSnapshot>(MsgId.DiscSnapshot, Channel.State);
+            router.Register<DiscDespawned>(MsgId.DiscDespawned, Channel.Events);
+            router.Register<DiscCount>(MsgId.DiscCount, Channel.Events);
+            router.Register<DiscImpact>(MsgId.DiscImpact, Channel.Events);
+            router.Register<DiscBounce>(MsgId.DiscBounce, Channel.Events);
+            router.Register<CellSync>(MsgId.CellSync, Channel.Events);
+            router.Register<MultiBurstFx>(MsgId.MultiBurstFx, Channel.Events);
+            router.Register<TeleportDisc>(MsgId.TeleportDisc, Channel.Events);
             router.On<TeleportDisc>((conn, m) => TeleportReceived?.Invoke(m));
 
             if (isHost) {
@@ -199,7 +199,7 @@ namespace BoomOnline {
             if (!_buffers.TryGetValue(netId, out b)) return false;
             var s = b.Samples;
             for (int i = 0; i < s.Count; i++) {
-                if ((s[i].State.Flags & DiscFlags.Teleported) != 0) return true;
+                if ((s[i].State.Flags & DiscNetState.TeleportedFlag) != 0) return true;
             }
             return false;
         }
@@ -239,7 +239,7 @@ namespace BoomOnline {
         private static DiscNetState Interpolate(DiscNetState a, DiscNetState b, float t) {
             float dx = b.PosX - a.PosX;
             float dy = b.PosY - a.PosY;
-            if ((b.Flags & DiscFlags.Teleported) != 0 ||
+            if ((b.Flags & DiscNetState.TeleportedFlag) != 0 ||
                 dx * dx + dy * dy > TeleportSnapDistSq) {
                 return b;
             }
