@@ -1,4 +1,4 @@
-// Stand-in for the middleware the game ships (Rewired, I2 Localization, DOTween, FMOD), with only what BoomOnline calls.
+// Stand-in for Rewired (the input middleware the game ships), with only what BoomOnline calls.
 namespace Rewired
 {
     public class Player
@@ -62,62 +62,3 @@ namespace Rewired
         bool justPressed { get; }
     }
 }
-namespace Rewired.Integration.UnityUI { public class RewiredEventSystem { } }
-namespace I2.Loc
-{
-    public class Localize : UnityEngine.MonoBehaviour
-    {
-        public void OnLocalize(bool force) { }
-    }
-}
-namespace DG.Tweening
-{
-    // Tweens land at their end value at once.
-    public class Tween
-    {
-        private bool _active = true;
-
-        public bool IsActive() => _active;
-
-        public void Rewind(bool includeDelay) { }
-
-        public void Kill() => _active = false;
-    }
-
-    public class Sequence : Tween
-    {
-        public bool isPlaying;
-
-        public void Pause() => isPlaying = false;
-
-        public void Play() => isPlaying = true;
-    }
-
-    public static class ShortcutExtensions
-    {
-        public static Tween DOFade(this UnityEngine.CanvasGroup target, float endValue, float duration)
-        {
-            target.alpha = endValue;
-            return new Tween();
-        }
-    }
-}
-namespace FMOD.Studio
-{
-    public enum STOP_MODE { ALLOWFADEOUT, IMMEDIATE }
-
-    public struct EventInstance
-    {
-        private readonly string? _path;
-        private bool _released;
-
-        public EventInstance(string path) { _path = path; _released = false; }
-
-        public bool isValid() => _path != null && !_released;
-
-        public void stop(STOP_MODE mode) { }
-
-        public void release() => _released = true;
-    }
-}
-namespace FMODUnity { public static class RuntimeManager { } }
