@@ -21,6 +21,8 @@ public class Actor : MonoBehaviour
     public float meleeTimer;
     public bool IsShielded;
     public bool IsStunned;
+    public bool IsFrozen;
+    public bool isOnFire;
     public DeathType lastDeathType;
 
     private bool _isDashing;
@@ -46,7 +48,7 @@ public class Actor : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Evaporate() => gameObject.SetActive(false);
+    public void Evaporate() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDamageColliderTriggered(Collider2D collider) { }
@@ -69,9 +71,9 @@ public class Actor : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CreateImpactLine(Vector3 position) { }
 
-    private void ToggleFire(bool onFire, bool playSound) { }
+    private void ToggleFire(bool onFire, bool playExtinguishSound) => isOnFire = onFire;
 
-    private void Freeze() => freezeTimer = slimeDuration;
+    private void Freeze() => IsFrozen = true;
 }
 
 public class Player : Actor
@@ -96,8 +98,6 @@ public class Player : Actor
     public List<Disc> thrownDiscs = new();
     public int pendingDiscs;
     public bool hasCreatedDecoy;
-    public bool isOnFire;
-    public bool IsFrozen;
     public bool IsSlimed;
     public bool IsInvulnerable;
     public bool IsAiming;
@@ -180,7 +180,7 @@ public class Player : Actor
     public void StartFall() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Attack() => true;
+    public bool Attack() => actorState == ActorState.Normal;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetDisarmed(Vector3 disarmDirection) { }

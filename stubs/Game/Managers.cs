@@ -62,7 +62,8 @@ public class GameManager : Singleton<GameManager>
     public GameObject? impactLineMini;
     private CircleWipe? victoryCircleWipe;
 
-    public bool AreOpponents(Player a, Player b) => a.team != b.team || a.team == 0;
+    // Teams are numbered from 1; team 0 plays for itself.
+    public bool AreOpponents(Player a, Player b) => a != b && (a.team == 0 || a.team != b.team);
 
     public void PauseRecording(float delay) => isRecordingPaused = true;
 
@@ -117,7 +118,6 @@ public class LevelManager : Singleton<LevelManager>
     public string currentScene = "";
     public GameObject? powerupPrefab;
 
-    public int GetCurrentLevelIndex() => level != null ? levelAssets.FindIndex(a => a.path == currentScene) : -1;
     public bool isLevelBoundaryShrinking;
     private float levelBoundaryShrinkTimer;
     private List<LevelAsset> matchPlaylist = new();
@@ -139,6 +139,8 @@ public class LevelManager : Singleton<LevelManager>
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopShrinkingLevelBoundary() => isLevelBoundaryShrinking = false;
+
+    public int GetCurrentLevelIndex() => level != null ? levelAssets.FindIndex(a => a.path == currentScene) : -1;
 
     private bool IsLevelDisabledInMatchSettings(LevelAsset levelAsset) => false;
 }
