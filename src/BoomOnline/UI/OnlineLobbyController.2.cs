@@ -1,5 +1,4 @@
 using System;
-using BoomOnline.Net;
 using I2.Loc;
 using BepInEx;
 using UnityEngine;

@@ -39,7 +39,7 @@ namespace BoomOnline.UI
             var session = Net;
             // Offline or no session: the stock rule stands and no character counts as claimed by
             // another machine.
-            if (session == null || session.Role == NetRole.Local) return false;
+            if (session == null || session.Role == NetRole.Offline) return false;
             var roster = session.Roster;
             if (roster == null) return false;
             var slots = roster.Slots;
@@ -61,7 +61,7 @@ namespace BoomOnline.UI
             // Harmony-style postfix shape: `result` already holds the stock answer and is only
             // narrowed here, never widened.
             var session = Net;
-            if (session == null || session.Role == NetRole.Local) return;
+            if (session == null || session.Role == NetRole.Offline) return;
             // A client is never allowed to start, whatever its own players' readiness says.
             if (session.Role != NetRole.Host)
             {
@@ -91,7 +91,7 @@ namespace BoomOnline.UI
         internal static void GateMoreBotsRequired(UIMenuLobby lobby, ref bool result)
         {
             var session = Net;
-            if (session == null || session.Role == NetRole.Local) return;
+            if (session == null || session.Role == NetRole.Offline) return;
             // Clients never ask for bots; bots belong to the host.
             if (session.Role != NetRole.Host)
             {
@@ -123,7 +123,7 @@ namespace BoomOnline.UI
         {
             var session = Net;
             // Offline there is no session cap, so the stock free-seat logic decides.
-            if (session == null || session.Role == NetRole.Local) return true;
+            if (session == null || session.Role == NetRole.Offline) return true;
             var roster = session.Roster;
             // A missing roster counts as having room, so the stock condition is not blocked before
             // the roster exists.
@@ -134,7 +134,7 @@ namespace BoomOnline.UI
         internal static int RoomFreeSeats()
         {
             var session = Net;
-            if (session == null || session.Role == NetRole.Local) return -1;
+            if (session == null || session.Role == NetRole.Offline) return -1;
             var roster = session.Roster;
             if (roster == null) return -1;
             // Clamped at 0 so a roster larger than the cap never reports a negative count; -1 is
@@ -148,7 +148,7 @@ namespace BoomOnline.UI
         internal static void GateAllPlayersOnATeam(ref bool result)
         {
             var session = Net;
-            if (session == null || session.Role == NetRole.Local) return;
+            if (session == null || session.Role == NetRole.Offline) return;
             // Only narrows an already-true result; the stock check keeps its own failures.
             if (!result) return;
             var roster = session.Roster;
@@ -181,7 +181,7 @@ namespace BoomOnline.UI
         internal static bool AllowLobbyJoin()
         {
             var session = Net;
-            if (session == null || session.Role == NetRole.Local) return true;
+            if (session == null || session.Role == NetRole.Offline) return true;
             // While the room is in the match-settings flow, a local join would add a slot the
             // other machines have already moved past.
             return !session.RoomFlowOpen;
@@ -203,7 +203,7 @@ namespace BoomOnline.UI
         internal static void OnTeamsModuleEnabled(UIMatchSettingTeamsModule module)
         {
             var session = Net;
-            if (session == null || session.Role == NetRole.Local) return;
+            if (session == null || session.Role == NetRole.Offline) return;
             // Tells the other machines the host reached team select; a client receiving this runs
             // the same call, which the session is expected to handle by role.
             session.AnnounceTeamsScreen(true);
@@ -219,7 +219,7 @@ namespace BoomOnline.UI
         internal static void OnTeamsModuleDisabled(UIMatchSettingTeamsModule module)
         {
             var session = Net;
-            if (session == null || session.Role == NetRole.Local) return;
+            if (session == null || session.Role == NetRole.Offline) return;
             // Only clears the module it was told about, so a disable from a different module
             // instance does not drop the current one.
             if (_instance != null && ReferenceEquals(_instance._teamsModule, module))
@@ -468,7 +468,7 @@ namespace BoomOnline.UI
                 roster.Changed += OnRosterChangedForTeams;
                 _rosterSubscribed = roster;
             }
-            bool online = session != null && session.Role != NetRole.Local;
+            bool online = session != null && session.Role != NetRole.Offline;
             // Back in local mode: drop every online overlay, cache and clone so nothing from the
             // old room shows.
             if (!online)
@@ -555,7 +555,7 @@ namespace BoomOnline.UI
                 {
                     RequestCloseMenu();
                 }
-                else if (session.Role == NetRole.Local)
+                else if (session.Role == NetRole.Offline)
                 {
                     // Offline the overlay only opens from the lobby; online it also opens over the
                     // wizard.
@@ -892,7 +892,7 @@ namespace BoomOnline.UI
         private void CreateRoomFromMenu()
         {
             var session = Net;
-            if (session == null || session.Role != NetRole.Local) return;
+            if (session == null || session.Role != NetRole.Offline) return;
             session.HostSteam();
             // Rooms are created with 8 as the argument on both the create and search paths.
             session.Room.CreateRoom(8);
@@ -925,7 +925,7 @@ namespace BoomOnline.UI
             var session = Net;
             // Resolving only runs while still offline, so a second submit after joining is
             // ignored.
-            if (session == null || session.Role != NetRole.Local) return;
+            if (session == null || session.Role != NetRole.Offline) return;
             _hud.Toast("LOOKING FOR ROOM " + code + "...");
             UiPlugin.Log?.LogInfo("[Online] resolving room code " + code);
             session.Room.ResolveCode(code, (hostId, err) =>
@@ -938,7 +938,7 @@ namespace BoomOnline.UI
                 }
                 // Rechecked in the callback because the session may have gone online while the
                 // lookup was pending.
-                if (Net != null && Net.Role == NetRole.Local)
+                if (Net != null && Net.Role == NetRole.Offline)
                 {
                     Net.JoinSteam(hostId);
                     _hud.Toast("JOINING ROOM...");
@@ -974,7 +974,7 @@ namespace BoomOnline.UI
                 return;
             }
             var session = Net;
-            if (session == null || session.Role != NetRole.Local)
+            if (session == null || session.Role != NetRole.Offline)
             {
                 UiPlugin.Log?.LogInfo("[Online] invite resolved but this machine is already in a session — ignored");
                 return;
@@ -1012,7 +1012,7 @@ namespace BoomOnline.UI
         private void InviteFriendFromMenu()
         {
             var session = Net;
-            if (session == null || session.Role == NetRole.Local) return;
+            if (session == null || session.Role == NetRole.Offline) return;
             session.Room.OpenInviteDialog();
         }
 
@@ -1050,7 +1050,7 @@ namespace BoomOnline.UI
         private void SearchForPlayersFromMenu()
         {
             var session = Net;
-            if (session == null || session.Role != NetRole.Local) return;
+            if (session == null || session.Role != NetRole.Offline) return;
             session.HostSteam();
             session.Room.CreateRoom(8);
             session.SetLookingForPlayers(true);
@@ -1200,7 +1200,7 @@ namespace BoomOnline.UI
             _rowBuf.Clear();
             var session = Net;
             if (session == null || _menu == null) return;
-            if (session.Role == NetRole.Local)
+            if (session.Role == NetRole.Offline)
             {
                 _rowBuf.Add(new OnlineRoomMenu.Row { Label = "Search for Players", OnClick = SearchForPlayersFromMenu });
                 _rowBuf.Add(new OnlineRoomMenu.Row { Label = "Create Room", OnClick = CreateRoomFromMenu });
@@ -1254,8 +1254,8 @@ namespace BoomOnline.UI
 
         private void WatchRoomTitle(Session session)
         {
-            string title = session.Role == NetRole.Local ? OfflineMenuTitle : RoomTitle(session);
-            bool inviteRow = session.Role != NetRole.Local && ShowInviteRow(session);
+            string title = session.Role == NetRole.Offline ? OfflineMenuTitle : RoomTitle(session);
+            bool inviteRow = session.Role != NetRole.Offline && ShowInviteRow(session);
             // Rebuilds the overlay only when the title or invite row actually changes, not every
             // frame.
             if (title != _presentedTitle || inviteRow != _presentedInviteRow) ShowRootMenu();
@@ -1499,7 +1499,7 @@ namespace BoomOnline.UI
             var session = Net;
             // The session is left before the toast so the next frame sees local mode and closes
             // online UI.
-            if (session != null && session.Role != NetRole.Local) session.LeaveAnnounced();
+            if (session != null && session.Role != NetRole.Offline) session.LeaveAnnounced();
             _hud.Toast("LOCAL MODE");
             UiPlugin.Log?.LogInfo("[Online] returned to local mode");
         }

@@ -1,4 +1,3 @@
-using BoomOnline.Net;
 using DG.Tweening;
 using I2.Loc;
 using UnityEngine;
@@ -221,7 +220,7 @@ internal static class RoundEndLimboQuitPatch
         Session session = Plugin.Instance != null ? Plugin.Instance.Session : null;
         // With no session or role None there is nothing to leave; the limbo is still lifted and
         // the menu's own quit is still skipped.
-        if (session != null && session.Role != MultiplayerRole.None)
+        if (session != null && session.Role != NetRole.Offline)
         {
             session.LeaveAnnounced();
         }
