@@ -1,4 +1,4 @@
-// Stand-in for FMOD Studio (the audio middleware the game ships), with only what BoomOnline calls.
+// Stand-in for FMOD (FMOD Studio and its Unity integration, the audio middleware the game ships), with only what BoomOnline calls.
 namespace FMOD.Studio
 {
     public enum STOP_MODE { ALLOWFADEOUT }
@@ -16,4 +16,10 @@ namespace FMOD.Studio
 
         public void release() => _released = true;
     }
+}
+
+namespace FMODUnity
+{
+    // BoomOnline imports this namespace and calls nothing in it.
+    public static class RuntimeManager { }
 }

@@ -62,3 +62,9 @@ namespace Rewired
         bool justPressed { get; }
     }
 }
+
+namespace Rewired.Integration.UnityUI
+{
+    // BoomOnline imports this namespace and calls nothing in it.
+    public class RewiredStandaloneInputModule { }
+}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using FMOD.Studio;
+using FMODUnity;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
