@@ -255,7 +255,6 @@ public sealed partial class GameAdapter
     readonly List<Vector2> _slamLocal = new();
     readonly List<float>   _slamLocalAt = new();
 
-
     readonly Collider2D[] _plantTiltHits = new Collider2D[8];
 
     public GameAdapter(Session session, Action<string>? log = null)
