@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class Actor : MonoBehaviour
 {
-    public enum ActorState { Normal, Alive = Normal, Standing, dying, Dead, Respawning, Disabled }
+    public enum ActorState { Alive, Standing, dying, Dead, Respawning, Disabled }
     public enum DeathType { Disc, Melee, Blunt, Slice, Impale, OnFire, Electrocute, Expire, OutOfBounds }
     public enum KillerType { Disc, GoldenDisc, Melee, Shield, OnFire, Electrocute, Impale, Other }
 
@@ -161,7 +161,7 @@ public class Player : Actor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Init(int startDiscs, bool respawn, bool spawnNewDisc, bool resetPosition)
     {
-        actorState = ActorState.Normal;
+        actorState = ActorState.Alive;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -171,7 +171,7 @@ public class Player : Actor
     public void AddReviveTime() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Revive() => actorState = ActorState.Normal;
+    public void Revive() => actorState = ActorState.Alive;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PushBackNearbyPlayers() { }
@@ -180,7 +180,7 @@ public class Player : Actor
     public void StartFall() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Attack() => actorState == ActorState.Normal;
+    public bool Attack() => actorState == ActorState.Alive;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetDisarmed(Vector3 disarmDirection) { }

@@ -53,7 +53,7 @@ public class LevelProcedural : Level
 
 public class FallingFloor : MonoBehaviour
 {
-    public enum FallState { none, Shaking, Crumbling, falling, fallen, Fallen = fallen, fallenApart }
+    public enum FallState { none, Shaking, Crumbling, falling, Fallen, fallenApart }
 
     public FallState fallState;
     public GameObject? floor;
@@ -65,7 +65,7 @@ public class FallingFloor : MonoBehaviour
 
 public class TrapFloor : MonoBehaviour
 {
-    public enum FallState { none, None = none, falling }
+    public enum FallState { none, falling }
 
     public FallState fallState;
 

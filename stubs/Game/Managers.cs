@@ -36,7 +36,7 @@ public class PowerupBar : MonoBehaviour
 
 public class GameManager : Singleton<GameManager>
 {
-    public enum GameState { SETUP, Loading, LOAD = Loading, Ready, Entering, GameStart, Game, Playing = Game }
+    public enum GameState { SETUP, Loading, Ready, Entering, GameStart, Playing }
 
     public GameState gameState;
     public List<Player> players = new();
@@ -192,7 +192,7 @@ public class GameOptions
 
 public class CellManager : Singleton<CellManager>
 {
-    public enum CellType { None, Fire, fire = Fire, Ice, Slime, blood }
+    public enum CellType { None, Fire, Ice, Slime, blood }
 
     public static float cellSize = 0.5f;
 

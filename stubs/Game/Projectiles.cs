@@ -6,7 +6,7 @@ using UnityEngine;
 [System.Flags]
 public enum PowerupType
 {
-    None = 0, Multi = 1, Explosive = 2, Fire = 4, FIRE = Fire, Slime = 8, Teleport = 16, Controlled = 32,
+    None = 0, Multi = 1, Explosive = 2, Fire = 4, Slime = 8, Teleport = 16, Controlled = 32,
     ExtraDisc = 64, Decoy = 128, FROST = 256,
 }
 

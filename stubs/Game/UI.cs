@@ -200,8 +200,8 @@ public class UIMenuBase : MonoBehaviour
 {
     public enum MenuType
     {
-        None = 0, Main = 1, Options = 2, OPTIONS = Options, Lobby = 3, MatchSettings = 4, Pause = 5, PAUSE = Pause,
-        PauseMenu = Pause, Alert, Stock, RoundEnd, MatchEnd, UnlockedCharacter, RoundTitles, Instructions,
+        None = 0, Main = 1, Options = 2, Lobby = 3, MatchSettings = 4, Pause = 5,
+        Alert, Stock, RoundEnd, MatchEnd, UnlockedCharacter, RoundTitles, Instructions,
     }
 
     public MenuType MenuID;

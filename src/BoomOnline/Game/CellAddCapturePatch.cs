@@ -11,7 +11,7 @@ namespace BoomOnline.Game
             GameAdapter a = GameAdapter.Active;
             if (a == null || !a.NetworkedStart || !a.HostRole) return;
             // Only blood and fire cells are relayed. The cell type is sent as a byte.
-            if (cellType != CellManager.CellType.blood && cellType != CellManager.CellType.fire) return;
+            if (cellType != CellManager.CellType.blood && cellType != CellManager.CellType.Fire) return;
             a.StageCellAdd((byte)cellType, worldPosition.x, worldPosition.y, duration);
         }
     }

@@ -12,7 +12,7 @@ namespace BoomOnline.Game
         static void Prefix(FallingFloor __instance, out bool __state)
         {
             __state = __instance.fallState != FallingFloor.FallState.falling
-                && __instance.fallState != FallingFloor.FallState.fallen
+                && __instance.fallState != FallingFloor.FallState.Fallen
                 && __instance.fallState != FallingFloor.FallState.fallenApart;
         }
 

@@ -221,7 +221,7 @@ namespace BoomOnline.Game {
                 }
 
                 Player owner = d.DiscOwner;
-                if (owner == null || owner.actorState != Actor.ActorState.Normal) {
+                if (owner == null || owner.actorState != Actor.ActorState.Alive) {
                     continue;
                 }
 
@@ -415,7 +415,7 @@ namespace BoomOnline.Game {
                 }
 
                 Player other = hits[i].GetComponent<Player>();
-                if (other == null || other.actorState != Actor.ActorState.Normal) {
+                if (other == null || other.actorState != Actor.ActorState.Alive) {
                     continue;
                 }
 
@@ -604,7 +604,7 @@ namespace BoomOnline.Game {
 
             PlayerInput input = p.playerInput;
             // The remaining flags only write input for a player in the Normal state.
-            if (input == null || p.actorState != Actor.ActorState.Normal) {
+            if (input == null || p.actorState != Actor.ActorState.Alive) {
                 return;
             }
 
@@ -657,7 +657,7 @@ namespace BoomOnline.Game {
                 return;
             }
 
-            if (p.actorState != Actor.ActorState.Normal) {
+            if (p.actorState != Actor.ActorState.Alive) {
                 input.inputMove = Vector2.zero;
                 return;
             }
@@ -689,7 +689,7 @@ namespace BoomOnline.Game {
                 return;
             }
 
-            if (p.actorState != Actor.ActorState.Normal) {
+            if (p.actorState != Actor.ActorState.Alive) {
                 input.inputMove = Vector2.zero;
                 return;
             }
@@ -720,7 +720,7 @@ namespace BoomOnline.Game {
                 Player other = players[i];
                 // Only players in the Normal state count as targets; players are compared by
                 // squared distance, which avoids a square root and keeps the same order.
-                if (other == null || other == p || other.actorState != Actor.ActorState.Normal) {
+                if (other == null || other == p || other.actorState != Actor.ActorState.Alive) {
                     continue;
                 }
 

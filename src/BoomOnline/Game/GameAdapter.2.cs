@@ -642,7 +642,7 @@ namespace BoomOnline.Game
                 TrapFloor f = traps[i];
                 // Only floors that have left the None state are sent. Trap floor indices are not
                 // capped at 255, unlike falling floors.
-                if (f == null || f.fallState == TrapFloor.FallState.None) continue;
+                if (f == null || f.fallState == TrapFloor.FallState.none) continue;
                 floors.Add(new WorldFloorState { Kind = 1, Index = (byte)i, State = (byte)f.fallState });
             }
             FallingFloor[] fs = AllFallingFloors();

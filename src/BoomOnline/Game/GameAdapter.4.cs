@@ -260,7 +260,7 @@ namespace BoomOnline.Game
         private static bool ClientIsLoading()
         {
             GameManager gm = Singleton<GameManager>.Instance;
-            return gm != null && gm.gameState == GameManager.GameState.LOAD;
+            return gm != null && gm.gameState == GameManager.GameState.Loading;
         }
 
         private static bool RoundEndScreenIsCurrent()

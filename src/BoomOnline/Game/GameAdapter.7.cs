@@ -141,7 +141,7 @@ namespace BoomOnline.Game
                 {
                     ParticleManager.Instance.PlayPFX(PFXType.Ignite14, p.transform.position, p.transform);
                     var gm = GameManager.Instance;
-                    if (gm != null && gm.gameState == GameManager.GameState.Game)
+                    if (gm != null && gm.gameState == GameManager.GameState.Playing)
                         audio.PlayOneShotAt("event:/combat/fire_extinguish", p.transform.position);
                 }
                 var loop = FireAudioLoopRef(p);
@@ -264,7 +264,7 @@ namespace BoomOnline.Game
                 || sett == null || sett.MatchSettings == null) return;
 
             var players = gm.players;
-            bool duringGame = gm.gameState == GameManager.GameState.Game;
+            bool duringGame = gm.gameState == GameManager.GameState.Playing;
             bool teamRevives = sett.MatchSettings.teamRevives;
 
             for (int i = 0; i < players.Count; i++)

@@ -27,7 +27,7 @@ namespace BoomOnline.Game
                 {
                     Singleton<AudioManager>.Instance.PlayOneShotAttached("event:/powerups/shield_off", p.gameObject);
                 }
-                if (p.actorState == Actor.ActorState.Normal && p.isActiveAndEnabled)
+                if (p.actorState == Actor.ActorState.Alive && p.isActiveAndEnabled)
                 {
                     p.StartCoroutine(ShieldHitBlink(p));
                 }
@@ -39,7 +39,7 @@ namespace BoomOnline.Game
             Character ch = p != null ? p.character : null;
             if (ch == null) yield break;
             float t = 0f;
-            while (t < 0.85f && p.actorState == Actor.ActorState.Normal)
+            while (t < 0.85f && p.actorState == Actor.ActorState.Alive)
             {
                 t += Time.unscaledDeltaTime;
                 ch.IsVisible = Mathf.Round(t * 40f) % 2f == 1f;
@@ -86,7 +86,7 @@ namespace BoomOnline.Game
                 Player p = FindPlayer(global);
                 if (p == null || p.character == null || p.character.anim == null) return;
                 // Dead puppets own the Die trigger; a late wave must not preempt it.
-                if (p.actorState != Actor.ActorState.Normal) return;
+                if (p.actorState != Actor.ActorState.Alive) return;
                 Animator anim = p.character.anim;
                 if (hero)
                 {
@@ -172,7 +172,7 @@ namespace BoomOnline.Game
         {
             if (!NetworkedStart || _session.Role != NetRole.Host || ev == null) return;
             Player pl = FindPlayer(ev.Thrower);
-            if (pl == null || pl.actorState != Actor.ActorState.Normal) return;
+            if (pl == null || pl.actorState != Actor.ActorState.Alive) return;
             GameManager gm = Singleton<GameManager>.Instance;
             if (gm == null || gm.activeDiscs == null) return;
 
@@ -305,7 +305,7 @@ namespace BoomOnline.Game
             {
                 Player pl = all[i];
                 if (pl == null) continue;
-                if (pl.actorState != Actor.ActorState.Normal)
+                if (pl.actorState != Actor.ActorState.Alive)
                 {
                     _fireSpreadLastPos.Remove(pl);
                     _fallSuspect.Remove(pl.playerID);
@@ -343,7 +343,7 @@ namespace BoomOnline.Game
                         for (int j = 0; j < all.Count; j++)
                         {
                             Player other = all[j];
-                            if (other == null || other == pl || !other.isOnFire || other.actorState != Actor.ActorState.Normal) continue;
+                            if (other == null || other == pl || !other.isOnFire || other.actorState != Actor.ActorState.Alive) continue;
                             float range = (pl.physicsColliderRadius + other.physicsColliderRadius) * 1.5f;
                             if (((Vector2)other.transform.position - pos).sqrMagnitude <= range * range)
                             {
@@ -457,7 +457,7 @@ namespace BoomOnline.Game
                     for (int j = 0; j < all.Count; j++)
                     {
                         Player other = all[j];
-                        if (other == null || other == pl || other.actorState != Actor.ActorState.Normal) continue;
+                        if (other == null || other == pl || other.actorState != Actor.ActorState.Alive) continue;
                         if (roster.IsLocal(other.playerID)) continue;
                         Vector2 bump = (Vector2)pl.transform.position - (Vector2)other.transform.position;
                         float range = (other.physicsColliderRadius + pl.physicsColliderRadius) * 1.2f;
@@ -477,7 +477,7 @@ namespace BoomOnline.Game
                     for (int j = 0; j < all.Count; j++)
                     {
                         Player other = all[j];
-                        if (other == null || other == pl || other.actorState != Actor.ActorState.Normal) continue;
+                        if (other == null || other == pl || other.actorState != Actor.ActorState.Alive) continue;
                         if (other.IsStunned || roster.IsLocal(other.playerID)) continue;
                         if (!other.IsDashing || other.isSpawningIn) continue;
                         Vector2 hit = (Vector2)pl.transform.position - (Vector2)other.transform.position;

@@ -480,7 +480,7 @@ public sealed partial class GameAdapter {
         bool mini = false;
         // Fire takes precedence over freeze.
         if (disc != null) {
-            if (EnumExt.HasPowerup(disc.discPowerup, PowerupType.FIRE))   kind = 2;
+            if (EnumExt.HasPowerup(disc.discPowerup, PowerupType.Fire))   kind = 2;
             else if (EnumExt.HasPowerup(disc.discPowerup, PowerupType.FROST)) kind = 1;
             mini = disc.isMiniDisc;
         }

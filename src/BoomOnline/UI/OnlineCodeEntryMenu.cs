@@ -49,7 +49,7 @@ namespace BoomOnline.UI
         public static OnlineCodeEntryMenu Create()
         {
             var ui = Singleton<UIManager>.Instance;
-            UIMenuBase pause = (ui != null) ? ui.GetMenu(UIMenuBase.MenuType.PauseMenu) : null;
+            UIMenuBase pause = (ui != null) ? ui.GetMenu(UIMenuBase.MenuType.Pause) : null;
             if (pause == null)
             {
                 UiPlugin.Log?.LogWarning("[Online] code popup: no stock pause menu instance to clone");

@@ -88,7 +88,7 @@ namespace BoomOnline.UI
         public static OnlineRoomMenu Create()
         {
             var ui = Singleton<UIManager>.Instance;
-            var pause = ui != null ? ui.GetMenu(UIMenuBase.MenuType.PAUSE) : null;
+            var pause = ui != null ? ui.GetMenu(UIMenuBase.MenuType.Pause) : null;
             if (pause == null)
             {
                 UiPlugin.Log?.LogWarning("[Online] room menu: no stock pause menu instance to clone");
@@ -169,7 +169,7 @@ namespace BoomOnline.UI
         // prompts of the stock options menu are cloned as well.
         private bool BuildOptionsTemplates(UIManager ui)
         {
-            var opts = ui.GetMenu(UIMenuBase.MenuType.OPTIONS);
+            var opts = ui.GetMenu(UIMenuBase.MenuType.Options);
             var optsContent = opts != null
                 ? opts.transform.Find("Wrapper/OptionsHome/Scroll View/Viewport/Content")
                 : null;
