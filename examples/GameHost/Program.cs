@@ -48,7 +48,8 @@ while (true)
     {
         if (command == "quit") break;
         if (command == "frames") Console.WriteLine($"{frames} frames");
-        else if (command.Length > 0) Console.WriteLine("commands: frames, quit");
+        else if (command.Length > 0 && !ScreenCommands.Try(command) && !MatchCommands.Try(command))
+            Console.WriteLine("commands: frames, quit, " + ScreenCommands.Help + ", " + MatchCommands.Help);
     }
 
     PlayerLoop.RunFrame(FrameSeconds);
