@@ -143,7 +143,7 @@ namespace BoomOnline.UI {
                 return;
             }
             UIManager ui = Singleton<UIManager>.Instance;
-            Player p = ui != null ? ui.GetCurrentMasterPlayer() : null;
+            Rewired.Player p = ui != null ? ui.GetCurrentMasterPlayer() : null;
             bool dismiss = p != null && (p.GetButtonDown("UISubmit") || p.GetButtonDown("UICancel"));
             if (!dismiss) {
                 // Escape is read from the keyboard directly, so it dismisses even without a
