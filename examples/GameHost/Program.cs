@@ -1,5 +1,5 @@
 // The start: the host's part of loading BoomOnline, and no more (shared/design.md, "The start").
-// The game's singletons and stock menus exist, BepInEx's chainloader adds the plug-in to a
+// The game's singletons and stock menus exist, BepInEx's chainloader adds the plug-ins (Plugin, then UiPlugin) to a
 // GameObject (Awake), and Unity's player loop runs frames, with the game's SteamAPI.RunCallbacks
 // each frame, until "quit" (or the end of input) on standard input.
 using System;
@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Threading;
 using BoomOnline;
+using BoomOnline.UI;
 using Steamworks;
 using UnityEngine;
 
@@ -27,8 +28,9 @@ game.AddComponent<ColorManager>();
 UIManager ui = game.AddComponent<UIManager>();
 ui.PushMenu(ui.GetMenu(UIMenuBase.MenuType.Main)!, false);
 
-// 2. BepInEx's chainloader.
+// 2. BepInEx's chainloader: Plugin, then UiPlugin, which depends on it.
 new GameObject("BoomOnline").AddComponent<Plugin>();
+new GameObject("BoomOnline.UI").AddComponent<UiPlugin>();
 
 // 3. Unity's player loop, fed by the player's commands.
 var commands = new BlockingCollection<string>();
@@ -44,7 +46,7 @@ var clock = Stopwatch.StartNew();
 long frames = 0;
 while (true)
 {
-    if (commands.TryTake(out string? command))
+    if (!ScreenCommands.Pending() && commands.TryTake(out string? command))
     {
         if (command == "quit") break;
         if (command == "frames") Console.WriteLine($"{frames} frames");

@@ -39,12 +39,15 @@ namespace Rewired
         public System.Collections.Generic.List<Joystick> Joysticks { get; } = new();
     }
 
-    // Key presses are fed in by the host, one frame at a time.
+    // Key presses are fed in by the host: a key pressed between frames is down during the next frame.
     public class Keyboard
     {
-        public readonly System.Collections.Generic.HashSet<UnityEngine.KeyCode> pressedThisFrame = new();
+        private readonly System.Collections.Generic.Dictionary<UnityEngine.KeyCode, int> _downFrame = new();
 
-        public bool GetKeyDown(UnityEngine.KeyCode key) => pressedThisFrame.Contains(key);
+        public void Press(UnityEngine.KeyCode key) => _downFrame[key] = UnityEngine.Time.frameCount + 1;
+
+        public bool GetKeyDown(UnityEngine.KeyCode key) =>
+            _downFrame.TryGetValue(key, out int frame) && frame == UnityEngine.Time.frameCount;
     }
 
     public class Joystick

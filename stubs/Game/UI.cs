@@ -24,11 +24,12 @@ public class UIManager : Singleton<UIManager>
     // closed; PushMenu opens it.
     private void BuildStockMenus()
     {
-        AddMenu<UIMenuMain>(UIMenuBase.MenuType.Main, "MAIN MENU");
+        UIMenuMain main = AddMenu<UIMenuMain>(UIMenuBase.MenuType.Main, "MAIN MENU");
+        Button(main.transform, "Wrapper/Content/BTN_Play", "PLAY").onClick.AddListener(main.UIResponse_Start);
 
         UIMenuBase options = AddMenu<UIMenuBase>(UIMenuBase.MenuType.Options, "OPTIONS");
         Transform optionsList = Node(options.transform, "Wrapper/OptionsHome/Scroll View/Viewport/Content");
-        UISliderButtonNoLocalization pill = Node(optionsList, "SliderPill").gameObject.AddComponent<UISliderButtonNoLocalization>();
+        UISliderButtonNoLocalization pill = Node(optionsList, "ROW/SliderPill").gameObject.AddComponent<UISliderButtonNoLocalization>();
         pill.gameObject.AddComponent<UnityEngine.UI.Image>();
         pill.gameObject.AddComponent<UIHelperText>();
         pill.text = Text(pill.transform, "Text", "");
@@ -37,18 +38,52 @@ public class UIManager : Singleton<UIManager>
 
         UIMenuLobby lobby = AddMenu<UIMenuLobby>(UIMenuBase.MenuType.Lobby, "LOBBY");
         lobby.headerTitle = lobby.transform.Find("Wrapper/Header/Title")!.GetComponent<TMPro.TextMeshProUGUI>();
+        // The character grid: one cell per character, each holding the character's model (inactive)
+        // that a row showing it copies.
+        lobby.characterGridCells = new UICharacterGridCell[8];
+        for (int i = 0; i < lobby.characterGridCells.Length; i++)
+        {
+            UICharacterGridCell cell = Node(lobby.transform, "Wrapper/Grid/Cell" + i).gameObject.AddComponent<UICharacterGridCell>();
+            cell.background = cell.gameObject.AddComponent<UnityEngine.UI.Image>();
+            cell.sprite = Node(cell.transform, "Sprite").gameObject.AddComponent<UnityEngine.UI.Image>();
+            Transform model = Node(cell.transform, "Character");
+            model.gameObject.SetActive(false);
+            cell.currentCharacter = model.gameObject.AddComponent<Character>();
+            cell.currentCharacter.characterType = (CharacterType)i;
+            cell.currentCharacter.Color = HSBColor.ToColor(new HSBColor { h = i / 8f, s = 0.6f, b = 0.9f, a = 1f });
+            cell.currentCharacter.lobbySpriteHappy = new Sprite { name = "Happy" + i };
+            lobby.characterGridCells[i] = cell;
+        }
         Transform rows = Node(lobby.transform, "Wrapper/Content");
+        var filled = new Sprite { name = "CircleFilled" };
+        var dashed = new Sprite { name = "CircleDashed" };
         lobby.uiPlayers = new UILobbyPlayer[4];
         for (int i = 0; i < lobby.uiPlayers.Length; i++)
         {
             UILobbyPlayer row = Node(rows, "UIPlayer" + i).gameObject.AddComponent<UILobbyPlayer>();
-            Node(row.transform, "Circle").gameObject.AddComponent<UnityEngine.UI.Image>();
+            Node(row.transform, "Circle").gameObject.AddComponent<UnityEngine.UI.Image>().sprite = dashed;
+            row.circleSpriteFilled = filled;
+            row.circleSpriteDashed = dashed;
             row.SetupUIPlayer(i);
             Node(row.transform, "Icon").gameObject.AddComponent<UIPlayerIcon>().SetPlayer(i, PlayerType.Human);
             lobby.uiPlayers[i] = row;
         }
 
-        AddMenu<UIMenuMatchSettings>(UIMenuBase.MenuType.MatchSettings, "MATCH SETTINGS");
+        // The match settings wizard: here only its teams module, whose CONTINUE goes on to the fight.
+        UIMenuMatchSettings settings = AddMenu<UIMenuMatchSettings>(UIMenuBase.MenuType.MatchSettings, "MATCH SETTINGS");
+        Transform teamsNode = Node(settings.transform, "Wrapper/Content/TeamsModule");
+        teamsNode.gameObject.SetActive(false);
+        UIMatchSettingTeamsModule teams = teamsNode.gameObject.AddComponent<UIMatchSettingTeamsModule>();
+        UnityEngine.UI.Button teamsContinue = Button(teamsNode, "BTN_Continue", "CONTINUE");
+        teamsContinue.onClick.AddListener(settings.UIResponse_Fight);
+        teams.continueButton = teamsContinue.gameObject;
+        teams.continueButton.SetActive(false);
+        settings.teamsModule = teams;
+
+        Button(lobby.transform, "Wrapper/Footer/BTN_Start", "START").onClick.AddListener(() =>
+        {
+            if (lobby.AreAllPlayersReady() && !lobby.AreMoreBotsRequired()) PushMenu(settings, true);
+        });
 
         UIMenuPause pause = AddMenu<UIMenuPause>(UIMenuBase.MenuType.Pause, "PAUSED");
         Button(pause.transform, "Wrapper/Content/BTN_Resume", "RESUME").onClick.AddListener(() => PopMenu(true));
@@ -79,11 +114,12 @@ public class UIManager : Singleton<UIManager>
 
     private T AddMenu<T>(UIMenuBase.MenuType menuType, string title) where T : UIMenuBase
     {
-        var go = new GameObject(menuType + "Menu");
+        var go = new GameObject(menuType + "Menu", typeof(RectTransform));
         go.SetActive(false);
         go.transform.SetParent(transform, false);
         T menu = go.AddComponent<T>();
         menu.MenuID = menuType;
+        go.AddComponent<CanvasGroup>();
         Node(go.transform, "Background").gameObject.AddComponent<UnityEngine.UI.Image>();
         Text(go.transform, "Wrapper/Header/Title", title);
         Prompt(go.transform, "Wrapper/Footer/BackPrompt", "BACK");
@@ -100,7 +136,7 @@ public class UIManager : Singleton<UIManager>
             Transform? child = parent.Find(name);
             if (child == null)
             {
-                child = new GameObject(name).transform;
+                child = new GameObject(name, typeof(RectTransform)).transform;
                 child.SetParent(parent, false);
             }
             parent = child;
@@ -133,11 +169,14 @@ public class UIManager : Singleton<UIManager>
 
     public UIMenuBase? GetMenu(UIMenuBase.MenuType menuType) => menus.Find(m => m.MenuID == menuType);
 
-    public UIMenuBase? GetCurrentMenu() => menuStack.Count > 0 ? menuStack.Peek() : null;
+    // An overlay menu, while open, is the current menu over the stack.
+    public UIMenuBase? GetCurrentMenu() => overlayMenus.Count > 0 ? overlayMenus[^1] : StackTop();
+
+    private UIMenuBase? StackTop() => menuStack.Count > 0 ? menuStack.Peek() : null;
 
     public void PushMenu(UIMenuBase menu, bool animate)
     {
-        GetCurrentMenu()?.gameObject.SetActive(false);
+        StackTop()?.gameObject.SetActive(false);
         menuStack.Push(menu);
         menu.gameObject.SetActive(true);
         menu.Init();
@@ -149,7 +188,7 @@ public class UIManager : Singleton<UIManager>
         UIMenuBase top = menuStack.Pop();
         top.Cleanup();
         top.gameObject.SetActive(false);
-        GetCurrentMenu()?.gameObject.SetActive(true);
+        StackTop()?.gameObject.SetActive(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -159,6 +198,8 @@ public class UIManager : Singleton<UIManager>
         menu.gameObject.SetActive(true);
         menu.Init();
     }
+
+    internal bool IsOverlay(UIMenuBase menu) => overlayMenus.Contains(menu);
 
     public void RemoveOverlayMenu(UIMenuBase menu)
     {
@@ -217,7 +258,13 @@ public class UIMenuBase : MonoBehaviour
 
     public virtual void UpdateMasterButtonPrompts() { }
 
-    public void UIResponse_Close() => Singleton<UIManager>.Instance?.PopMenu(true);
+    public void UIResponse_Close()
+    {
+        UIManager? ui = Singleton<UIManager>.Instance;
+        if (ui == null) return;
+        if (ui.IsOverlay(this)) ui.RemoveOverlayMenu(this);
+        else ui.PopMenu(true);
+    }
 }
 
 public class UIMenuMain : UIMenuBase
@@ -265,6 +312,8 @@ public class UIMenuRoundEnd : UIMenuBase
     public GameObject? quitButton;
     private CanvasGroup? canvasGroup;
     private UIReplayScreen? replayScreen;
+
+    private void Awake() => canvasGroup = GetComponent<CanvasGroup>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Init() { }
@@ -317,23 +366,44 @@ public class UIMenuRoundTitles : UIMenuBase
 
 public class UIMenuMatchSettings : UIMenuBase
 {
+    public UIMatchSettingTeamsModule? teamsModule;
     private UIMatchSettingModule? currentMatchSettingModule;
 
     public UIMatchSettingModule? GetCurrentMatchSettingModule() => currentMatchSettingModule;
 
-    private void GoToMatchSettingModule(UIMatchSettingModule module) => currentMatchSettingModule = module;
+    // The wizard opens on its first module.
+    public override void Init() => GoToMatchSettingModule(UIMatchSettingModule.MatchSetting.Teams);
+
+    private void GoToMatchSettingModule(UIMatchSettingModule.MatchSetting setting)
+    {
+        currentMatchSettingModule?.Disable();
+        currentMatchSettingModule = setting == UIMatchSettingModule.MatchSetting.Teams ? teamsModule : null;
+        currentMatchSettingModule?.Enable();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UIResponse_Fight() { }
 
+    // The wizard's input: Escape steps back.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() { }
+    private void Update()
+    {
+        if (Singleton<UIManager>.Instance?.GetCurrentMenu() == this && Rewired.ReInput.controllers.Keyboard.GetKeyDown(KeyCode.Escape))
+            GoToPreviousSetting();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GoToLobby() { }
+    public void GoToLobby()
+    {
+        currentMatchSettingModule?.Disable();
+        currentMatchSettingModule = null;
+        UIManager? ui = Singleton<UIManager>.Instance;
+        if (ui != null && ui.GetCurrentMenu() == this) ui.PopMenu(true);
+    }
 
+    // The teams module is the first: a step back from it is back to the lobby.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GoToPreviousSetting() { }
+    public void GoToPreviousSetting() => GoToLobby();
 }
 
 public class UIMenuLobby : UIMenuBase
@@ -347,6 +417,15 @@ public class UIMenuLobby : UIMenuBase
     public void ResetAllPlayers()
     {
         foreach (UILobbyPlayer p in uiPlayers) p.readyState = UILobbyPlayer.ReadyState.NotConnected;
+    }
+
+    // The lobby's input: Escape leaves it for the main menu, its players dropping out.
+    private void Update()
+    {
+        UIManager? ui = Singleton<UIManager>.Instance;
+        if (ui == null || ui.GetCurrentMenu() != this || !Rewired.ReInput.controllers.Keyboard.GetKeyDown(KeyCode.Escape)) return;
+        ResetAllPlayers();
+        ui.PopMenu(true);
     }
 
     public void CheckIfAllPlayersAreReady() { }
@@ -367,13 +446,16 @@ public class UIMenuLobby : UIMenuBase
     public bool IsGridCellAvailable(UICharacterGridCell characterGridCell) => true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool AreAllPlayersReady() => System.Array.TrueForAll(uiPlayers, p => p.readyState != UILobbyPlayer.ReadyState.Unready);
+    public bool AreAllPlayersReady() =>
+        System.Array.Exists(uiPlayers, p => p.readyState == UILobbyPlayer.ReadyState.Ready)
+        && !System.Array.Exists(uiPlayers, p => p.readyState == UILobbyPlayer.ReadyState.Unready);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AreMoreBotsRequired() => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool AreAllPlayersOnATeam() => true;
+    public bool AreAllPlayersOnATeam() =>
+        System.Array.TrueForAll(uiPlayers, p => p.readyState == UILobbyPlayer.ReadyState.NotConnected || p.team != 0);
 }
 
 public class UIMatchSettingModule : MonoBehaviour
@@ -389,22 +471,62 @@ public class UIMatchSettingTeamsModule : UIMatchSettingModule
 {
     public GameObject? continueButton;
     private IEnumerator? showContinueButtonRoutine;
+    private readonly List<UILobbyPlayer> placed = new();
 
-    public void AssignPlayerToTeam(UILobbyPlayer player, bool playSound) { }
+    // Places a player under its team's column (team 0: unassigned).
+    public void AssignPlayerToTeam(UILobbyPlayer player, bool playSound)
+    {
+        if (!placed.Contains(player)) placed.Add(player);
+    }
 
-    private void CheckWhoIsOnWhichTeam() { }
+    private void CheckWhoIsOnWhichTeam()
+    {
+        placed.Clear();
+        UIMenuLobby? lobby = Singleton<UIManager>.Instance?.GetMenu(UIMenuBase.MenuType.Lobby) as UIMenuLobby;
+        if (lobby == null) return;
+        foreach (UILobbyPlayer p in lobby.uiPlayers)
+            if (p.readyState != UILobbyPlayer.ReadyState.NotConnected) AssignPlayerToTeam(p, false);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Enable() { }
+    public override void Enable()
+    {
+        gameObject.SetActive(true);
+        CheckWhoIsOnWhichTeam();
+        CheckIfAllPlayersAreOnATeam();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Disable() { }
+    public override void Disable()
+    {
+        if (showContinueButtonRoutine != null) StopCoroutine(showContinueButtonRoutine);
+        continueButton?.SetActive(false);
+        gameObject.SetActive(false);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ToggleBotTeams() { }
 
+    // CONTINUE shows (a frame later) once everyone is on a team.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CheckIfAllPlayersAreOnATeam() { }
+    private void CheckIfAllPlayersAreOnATeam()
+    {
+        UIMenuLobby? lobby = Singleton<UIManager>.Instance?.GetMenu(UIMenuBase.MenuType.Lobby) as UIMenuLobby;
+        bool all = lobby != null && lobby.AreAllPlayersOnATeam();
+        if (!all || !gameObject.activeInHierarchy)
+        {
+            continueButton?.SetActive(false);
+            return;
+        }
+        showContinueButtonRoutine = ShowContinueButton();
+        StartCoroutine(showContinueButtonRoutine);
+    }
+
+    private IEnumerator ShowContinueButton()
+    {
+        yield return null;
+        continueButton?.SetActive(true);
+    }
 }
 
 public class UIPlayer : MonoBehaviour
@@ -415,7 +537,17 @@ public class UIPlayer : MonoBehaviour
     public Rewired.Player? rewiredPlayer;
     protected UnityEngine.UI.Image? circle;
 
-    private void SetCharacterModel(Character? character) => this.character = character;
+    // The row shows its own copy of the character's model.
+    protected void SetCharacterModel(Character? character)
+    {
+        if (this.character != null) Destroy(this.character.gameObject);
+        this.character = character != null ? Instantiate(character, transform, false) : null;
+        if (this.character != null)
+        {
+            this.character.name = "Model";
+            this.character.gameObject.SetActive(true);
+        }
+    }
 }
 
 public class UILobbyPlayer : UIPlayer
@@ -439,10 +571,29 @@ public class UILobbyPlayer : UIPlayer
 
     public void SetTeam(int team) => this.team = team;
 
-    public void SelectClosestAvailableGridCell(UICharacterGridCell cell) => currentGridCell = cell;
+    // Moves onto the cell, or the nearest one in the grid that is available.
+    public void SelectClosestAvailableGridCell(UICharacterGridCell cell)
+    {
+        UIMenuLobby? lobby = Singleton<UIManager>.Instance?.GetMenu(UIMenuBase.MenuType.Lobby) as UIMenuLobby;
+        UICharacterGridCell[] cells = lobby != null ? lobby.characterGridCells : new UICharacterGridCell[0];
+        int start = System.Array.IndexOf(cells, cell);
+        if (start < 0) return;
+        for (int d = 0; d < cells.Length; d++)
+            foreach (int i in new[] { start - d, start + d })
+                if (i >= 0 && i < cells.Length && lobby!.IsGridCellAvailable(cells[i]))
+                {
+                    if (currentGridCell != cells[i]) SetCharacterModel(cells[i].currentCharacter);
+                    currentGridCell = cells[i];
+                    return;
+                }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetReadyState(ReadyState newState, bool playSound = true) => readyState = newState;
+    public void SetReadyState(ReadyState newState, bool playSound = true)
+    {
+        readyState = newState;
+        if (circle != null) circle.sprite = newState == ReadyState.Ready ? circleSpriteFilled : circleSpriteDashed;
+    }
 }
 
 public class UIHatNavigation : MonoBehaviour

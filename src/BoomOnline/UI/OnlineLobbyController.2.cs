@@ -98,7 +98,7 @@ public class UiPlugin : BaseUnityPlugin
         // are never applied by this plugin.
         foreach (Type type in typeof(UiPlugin).Assembly.GetTypes())
         {
-            if (type.Namespace == "BoomOnline.UI")
+            if (type.Namespace == "BoomOnline.UI" && type.IsDefined(typeof(HarmonyPatch), false))
             {
                 _harmony.CreateClassProcessor(type).Patch();
             }
