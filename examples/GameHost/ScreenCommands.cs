@@ -12,6 +12,10 @@ internal static class ScreenCommands
     public const string Help = "lobby, join, pick N, ready, team N, key X (O, 0-9, up, down, left, right, enter, escape, "
                              + "backspace), click LABEL, type DIGITS, wait SECONDS, show";
 
+    // After each of the player's acts the next command waits a few frames, as a person would, so the
+    // screen has settled (a menu closed a frame after the key) before the next look or act.
+    private const float Settle = 0.1f;
+
     private static readonly Queue<KeyCode> Typing = new();
     private static float _waitUntil;
     private static int _player = -1;   // the lobby row of the local player who joined last
@@ -29,6 +33,7 @@ internal static class ScreenCommands
         if (Typing.Count > 0)
         {
             Keyboard.Press(Typing.Dequeue());
+            _waitUntil = Time.unscaledTime + Settle;
             return true;
         }
         return Time.unscaledTime < _waitUntil;
@@ -39,6 +44,7 @@ internal static class ScreenCommands
         int space = command.IndexOf(' ');
         string verb = space < 0 ? command : command[..space];
         string arg = space < 0 ? "" : command[(space + 1)..].Trim();
+        _waitUntil = Time.unscaledTime + Settle;
         switch (verb)
         {
             case "lobby":
@@ -131,7 +137,12 @@ internal static class ScreenCommands
         }
         var hits = targets.Where(t => string.Equals(t.Label, label, StringComparison.OrdinalIgnoreCase)).ToList();
         if (hits.Count == 0) hits = targets.Where(t => t.Label.StartsWith(label, StringComparison.OrdinalIgnoreCase)).ToList();
-        if (hits.Count == 1) hits[0].Act();
+        if (hits.Count == 1)
+        {
+            // A failing click handler is logged, as the engine's event system does.
+            try { hits[0].Act(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
         else Console.WriteLine(hits.Count == 0 ? $"no visible button '{label}'" : $"'{label}' names {hits.Count} buttons");
     }
 

@@ -38,20 +38,27 @@ public class UIManager : Singleton<UIManager>
 
         UIMenuLobby lobby = AddMenu<UIMenuLobby>(UIMenuBase.MenuType.Lobby, "LOBBY");
         lobby.headerTitle = lobby.transform.Find("Wrapper/Header/Title")!.GetComponent<TMPro.TextMeshProUGUI>();
-        // The character grid: one cell per character, each holding the character's model (inactive)
-        // that a row showing it copies.
-        lobby.characterGridCells = new UICharacterGridCell[8];
-        for (int i = 0; i < lobby.characterGridCells.Length; i++)
+        // The character grid: one cell per character of the game, each holding the character's model
+        // (inactive) that a row showing it copies. Without a character list the game gets eight.
+        GameManager? game = Singleton<GameManager>.Instance;
+        Character[] characters = game != null && game.characters.Length > 0 ? game.characters : new Character[8];
+        if (game != null) game.characters = characters;
+        lobby.characterGridCells = new UICharacterGridCell[characters.Length];
+        for (int i = 0; i < characters.Length; i++)
         {
             UICharacterGridCell cell = Node(lobby.transform, "Wrapper/Grid/Cell" + i).gameObject.AddComponent<UICharacterGridCell>();
             cell.background = cell.gameObject.AddComponent<UnityEngine.UI.Image>();
             cell.sprite = Node(cell.transform, "Sprite").gameObject.AddComponent<UnityEngine.UI.Image>();
-            Transform model = Node(cell.transform, "Character");
-            model.gameObject.SetActive(false);
-            cell.currentCharacter = model.gameObject.AddComponent<Character>();
-            cell.currentCharacter.characterType = (CharacterType)i;
-            cell.currentCharacter.Color = HSBColor.ToColor(new HSBColor { h = i / 8f, s = 0.6f, b = 0.9f, a = 1f });
-            cell.currentCharacter.lobbySpriteHappy = new Sprite { name = "Happy" + i };
+            if (characters[i] == null)
+            {
+                Transform model = Node(cell.transform, "Character");
+                model.gameObject.SetActive(false);
+                characters[i] = model.gameObject.AddComponent<Character>();
+                characters[i].characterType = (CharacterType)i;
+                characters[i].Color = HSBColor.ToColor(new HSBColor { h = i / 8f, s = 0.6f, b = 0.9f, a = 1f });
+                characters[i].lobbySpriteHappy = new Sprite { name = "Happy" + i };
+            }
+            cell.currentCharacter = characters[i];
             lobby.characterGridCells[i] = cell;
         }
         Transform rows = Node(lobby.transform, "Wrapper/Content");
@@ -194,6 +201,7 @@ public class UIManager : Singleton<UIManager>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddOverlayMenu(UIMenuBase menu)
     {
+        overlayMenus.Remove(menu);
         overlayMenus.Add(menu);
         menu.gameObject.SetActive(true);
         menu.Init();
@@ -366,7 +374,7 @@ public class UIMenuRoundTitles : UIMenuBase
 
 public class UIMenuMatchSettings : UIMenuBase
 {
-    public UIMatchSettingTeamsModule? teamsModule;
+    internal UIMatchSettingTeamsModule? teamsModule;
     private UIMatchSettingModule? currentMatchSettingModule;
 
     public UIMatchSettingModule? GetCurrentMatchSettingModule() => currentMatchSettingModule;
