@@ -61,8 +61,7 @@ public sealed class LobbyUiTests : IDisposable
         Net.Leave();
         Object.DestroyImmediate(_uiPlugin);
         Object.DestroyImmediate(_plugin);
-        Environment.SetEnvironmentVariable("BOOM_STEAM_ID", null);
-        Environment.SetEnvironmentVariable("BOOM_STEAM_DIR", null);
+        foreach (string v in new[] { "BOOM_STEAM_ID", "BOOM_STEAM_NAME", "BOOM_STEAM_DIR" }) Environment.SetEnvironmentVariable(v, null);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
