@@ -34,6 +34,8 @@ namespace BoomOnline
         private readonly Dictionary<int, int> _globalByLocal = new Dictionary<int, int>();
         private readonly PacketWriter _viewScratch = new PacketWriter(64);
         private int _hostConn = -1;
+        // Client: seat messages made before the host is reached; they follow the MachineHello.
+        private readonly List<Action<int>> _waitingForHost = new List<Action<int>>();
 
         /// <summary>Host only: while set (a match is running) a departing machine's seats are held.</summary>
         public bool HoldSlotsOnPeerLeft { get; set; }
@@ -244,6 +246,8 @@ namespace BoomOnline
             _hostConn = conn;
             // The client introduces its machine once the handshake is done.
             _router.Send(conn, new MachineHello { MachineId = _localMachineId, Name = _localName, PingLoc = _localPingLoc?.Invoke() ?? "" });
+            foreach (Action<int> send in _waitingForHost) send(conn);
+            _waitingForHost.Clear();
         }
 
         private void OnPeerLeft(int conn)
@@ -494,6 +498,7 @@ namespace BoomOnline
         private void SendToHost<T>(T msg) where T : class, IMessage
         {
             if (_hostConn >= 0) _router.Send(_hostConn, msg);
+            else _waitingForHost.Add(conn => _router.Send(conn, msg));
         }
     }
 }

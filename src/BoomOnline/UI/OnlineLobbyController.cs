@@ -1579,7 +1579,7 @@ namespace BoomOnline.UI
 
         private void MirrorLobbyToRoster(UIMenuLobby lobby, RosterManager roster)
         {
-            if (lobby == null || roster == null || roster.Machines.Count == 0) return;
+            if (lobby == null || roster == null) return;
             var players = lobby.uiPlayers;
             // The cache follows the lobby's row count; a change of length discards all snapshots.
             if (_slotCache == null || _slotCache.Length != players.Length)
