@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class Actor : MonoBehaviour
 {
-    public enum ActorState { Alive, Standing, dying, Dead, Respawning, Disabled }
+    public enum ActorState { Alive, dying, Dead, Respawning, Disabled }
     public enum DeathType { Disc, Melee, Blunt, Slice, Impale, OnFire, Electrocute, Expire, OutOfBounds }
     public enum KillerType { Disc, GoldenDisc, Melee, Shield, OnFire, Electrocute, Impale, Other }
 
@@ -29,7 +29,7 @@ public class Actor : MonoBehaviour
     private bool _isInvlunerable;
     private float pushStunDuration;
     private float showOffDuration;
-    private Vector2 lastInputMove;
+    protected Vector2 lastInputMove;
     private ParticleSystem? onFirePFX;
     private EventInstance fireAudioLoop;
     private bool isSlimeTiming;
@@ -133,7 +133,11 @@ public class Player : Actor
 
     public bool IsPositionOverHazard(Vector3 position) => false;
 
-    public void PickUpDisc(Collider2D discCollider) => HasDiscs++;
+    public void PickUpDisc(Collider2D discCollider)
+    {
+        HasDiscs++;
+        if (discCollider != null) discCollider.GetComponent<Disc>()?.GetPickedUp(true);
+    }
 
     public void PickUpMiniDisc(Collider2D discCollider) => HasDiscs++;
 
@@ -162,6 +166,7 @@ public class Player : Actor
     public void Init(int startDiscs, bool respawn, bool spawnNewDisc, bool resetPosition)
     {
         actorState = ActorState.Alive;
+        HasDiscs = startDiscs;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -185,11 +190,32 @@ public class Player : Actor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetDisarmed(Vector3 disarmDirection) { }
 
+    // A disc leaves the hand where the player stands, aimed along the last move input, and is
+    // listed among the game's active discs and the player's thrown ones.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool ThrowDisc() => false;
+    public bool ThrowDisc()
+    {
+        GameManager? gm = Singleton<GameManager>.Instance;
+        if (gm == null || gm.discPrefab == null || HasDiscs <= 0) return false;
+        Disc disc = Instantiate(gm.discPrefab, transform.position, Quaternion.identity);
+        disc.DiscOwner = this;
+        disc.discPowerup = activePowerup;
+        disc.throwDirection = lastInputMove;
+        disc.aimPower = aimPower;
+        disc.movement = Projectile.Movement.Thrown;
+        HasDiscs--;
+        thrownDiscs.Add(disc);
+        gm.activeDiscs.Add(disc);
+        return true;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CollectPowerup(Powerup powerup) { }
+    public void CollectPowerup(Powerup powerup)
+    {
+        StartPowerup(powerup.power);
+        Singleton<GameManager>.Instance?.spawnedPowerups.Remove(powerup.gameObject);
+        powerup.GetCollected(this);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateDecoy() { }

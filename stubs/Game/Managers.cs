@@ -61,6 +61,24 @@ public class GameManager : Singleton<GameManager>
     public RicochetVFX? VFXRico;
     public GameObject? impactLineMini;
     private CircleWipe? victoryCircleWipe;
+    private static GameObject? prefabs;
+
+    // The game's prefabs sit under an inactive root, as assets do: no scene search finds them.
+    protected override void Awake()
+    {
+        base.Awake();
+        characters = new[] { Prefab<Character>("Character") };
+        discPrefab = Prefab<Disc>("Disc");
+        discPrefab.gameObject.AddComponent<Collider2D>();
+    }
+
+    internal static T Prefab<T>(string name) where T : Component
+    {
+        if (prefabs == null) { prefabs = new GameObject("Prefabs"); prefabs.SetActive(false); }
+        var go = new GameObject(name);
+        go.transform.SetParent(prefabs.transform, false);
+        return go.AddComponent<T>();
+    }
 
     // Teams are numbered from 1; team 0 plays for itself.
     public bool AreOpponents(Player a, Player b) => a != b && (a.team == 0 || a.team != b.team);
@@ -69,14 +87,66 @@ public class GameManager : Singleton<GameManager>
 
     public bool DoesPlayerHaveValidJoystick(Rewired.Player player) => false;
 
+    // A Player for a lobby row, listed in players with a score row: driven by its controller (a
+    // human) or its AI (a bot), wearing the row's character, with an alert bar over its head.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CreatePlayer(UILobbyPlayer lobbyPlayer) { }
+    public void CreatePlayer(UILobbyPlayer lobbyPlayer)
+    {
+        var go = new GameObject("Player" + lobbyPlayer.playerID) { tag = "Player" };
+        Player player = go.AddComponent<Player>();
+        player.playerID = lobbyPlayer.playerID;
+        player.team = lobbyPlayer.team;
+        player.playerInput = go.AddComponent<PlayerInput>();
+        player.playerInput.player = player;
+        player.interpolatedTransform = go.AddComponent<InterpolatedTransform>();
+        player.physicsCollider = go.AddComponent<Collider2D>();
+        if (lobbyPlayer.playerType == PlayerType.Computer) go.AddComponent<PlayerAI>();
+        else go.AddComponent<RewiredController>();
+        if (lobbyPlayer.character != null) player.character = Instantiate(lobbyPlayer.character, go.transform, false);
+        player.alertBar = new GameObject("AlertBar").AddComponent<AlertBar>();
+        player.alertBar.transform.SetParent(go.transform, false);
+        player.alertBar.player = player;
+        player.alertBar.text = player.alertBar.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        players.Add(player);
+        matchScores[player.playerID] = new MatchScore();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CreateDecoy(Player player) { }
+    public void CreateDecoy(Player player)
+    {
+        var go = new GameObject("Decoy" + player.playerID);
+        go.transform.position = player.transform.position;
+        Decoy decoy = go.AddComponent<Decoy>();
+        decoy.playerID = player.playerID;
+        go.AddComponent<DecoyAI>();
+        go.AddComponent<DecoyInput>();
+        activeDecoys.Add(decoy);
+    }
 
+    // A round starts on a fresh level: the arena cleared, each player spawned with one disc on
+    // its (shuffled) spawn point and readied, then the round titles.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PrepareRound() { }
+    public void PrepareRound()
+    {
+        roundNumber++;
+        foreach (Disc disc in activeDiscs) if (disc != null) Destroy(disc.gameObject);
+        foreach (Decoy decoy in activeDecoys) if (decoy != null) Destroy(decoy.gameObject);
+        foreach (GameObject box in spawnedPowerups) if (box != null) Destroy(box);
+        activeDiscs.Clear();
+        activeDecoys.Clear();
+        spawnedPowerups.Clear();
+        Level? level = Singleton<LevelManager>.Instance?.LoadLevel();
+        List<Transform> spawns = level != null ? level.playerSpawnPoints : new List<Transform>();
+        level?.ShuffleSpawnPoints(spawns);
+        for (int i = 0; i < players.Count; i++)
+        {
+            if (spawns.Count > 0) players[i].transform.position = spawns[i % spawns.Count].position;
+            players[i].Init(1, false, false, true);
+            players[i].GetReady();
+        }
+        gameState = GameState.Playing;
+        (Singleton<UIManager>.Instance?.GetMenu(UIMenuBase.MenuType.RoundTitles) as UIMenuRoundTitles)?.ShowRoundTitles();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator CheckPlayersLeftStanding() { yield break; }
@@ -84,8 +154,14 @@ public class GameManager : Singleton<GameManager>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator EndMatch() { yield break; }
 
+    // The round is over: the round-end screen shows the scores.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void EndRound(bool showVictoryWipe) { }
+    private void EndRound(bool showVictoryWipe)
+    {
+        UIManager? ui = Singleton<UIManager>.Instance;
+        UIMenuBase? roundEnd = ui?.GetMenu(UIMenuBase.MenuType.RoundEnd);
+        if (ui != null && roundEnd != null && ui.GetCurrentMenu() != roundEnd) ui.PushMenu(roundEnd, true);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GiveAwardsToPlayers() { }
@@ -128,8 +204,45 @@ public class LevelManager : Singleton<LevelManager>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BuildMatchPlaylist() { }
 
+    protected override void Awake()
+    {
+        base.Awake();
+        powerupPrefab = GameManager.Prefab<Powerup>("Powerup").gameObject;
+    }
+
+    // A box of a random power at a random spot, listed in the game's spawned powerups.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AttemptToSpawnPowerup() { }
+    public void AttemptToSpawnPowerup()
+    {
+        GameManager? gm = Singleton<GameManager>.Instance;
+        if (gm == null || powerupPrefab == null) return;
+        var at = new Vector3(Random.Range(-6f, 6f), Random.Range(-4f, 4f), 0f);
+        GameObject box = ObjectPoolExtensions.Spawn(powerupPrefab, at, Quaternion.identity);
+        box.GetComponent<Powerup>()!.power = (PowerupType)(1 << Random.Range(0, 9));
+        gm.spawnedPowerups.Add(box);
+    }
+
+    // The stand-in's level load: one plain level of named objects, the same on every machine.
+    internal Level LoadLevel()
+    {
+        if (level != null) DestroyImmediate(level.gameObject);
+        level = new GameObject("Level").AddComponent<Level>();
+        for (int i = 0; i < 4; i++)
+            level.playerSpawnPoints.Add(Place("SpawnPoint" + i, i % 2 * 12 - 6, i / 2 * 4 - 2).transform);
+        level.allFallingFloors = new[] { Place("FallingFloor0", -3, 0).AddComponent<FallingFloor>(), Place("FallingFloor1", 3, 0).AddComponent<FallingFloor>() };
+        level.allInteractiveObstacles.Add(Place("Obstacle0", 0, 3).AddComponent<DestructableObstacle>());
+        level.allInteractiveObstacles.Add(Place("Obstacle1", 0, -3).AddComponent<DestructableObstacle>());
+        level.Init();
+        return level;
+    }
+
+    private GameObject Place(string name, float x, float y)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(level!.transform, false);
+        go.transform.localPosition = new Vector3(x, y, 0f);
+        return go;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartShrinkingLevelBoundary(Vector3 targetPos, bool showMarker, Player? boundaryOwner)

@@ -54,7 +54,14 @@ public class Disc : Projectile
 
     public void Explode(float delay) => gameObject.SetActive(false);
 
-    public void GetPickedUp(bool byOwner) => movement = Movement.Held;
+    // Back in a hand: out of the game's active discs and its owner's thrown ones.
+    public void GetPickedUp(bool byOwner)
+    {
+        movement = Movement.Held;
+        Singleton<GameManager>.Instance?.activeDiscs.Remove(this);
+        DiscOwner?.thrownDiscs.Remove(this);
+        gameObject.Recycle();
+    }
 
     private void SetDiscColors(Color color, bool flash) => discColorPublic = color;
 

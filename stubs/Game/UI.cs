@@ -181,11 +181,20 @@ public class UIManager : Singleton<UIManager>
         if (main != null) PushMenu(main, false);
     }
 
+    // The match starts (or starts over): a Player per ready lobby row, then the first round.
     public IEnumerator WaitForMatchStartThenClose(UIMenuBase? menuAfter, bool fadeOut)
     {
         while (menuStack.Count > 0) PopMenu(false);
         if (menuAfter != null) PushMenu(menuAfter, false);
-        yield break;
+        GameManager? gm = Singleton<GameManager>.Instance;
+        if (gm == null || GetMenu(UIMenuBase.MenuType.Lobby) is not UIMenuLobby lobby) yield break;
+        foreach (Player old in gm.players) if (old != null) Destroy(old.gameObject);
+        gm.players.Clear();
+        gm.matchScores.Clear();
+        gm.roundNumber = 0;
+        foreach (UILobbyPlayer row in lobby.uiPlayers)
+            if (row.readyState == UILobbyPlayer.ReadyState.Ready) gm.CreatePlayer(row);
+        gm.PrepareRound();
     }
 
     public Rewired.Player? GetCurrentMasterPlayer() => masterPlayer;

@@ -370,7 +370,7 @@ namespace BoomOnline.Game
                         if (!p.IsStunned && !p.IsFrozen) { kc.VelX = 0f; kc.VelY = 0f; }
                         ssm.StoreLocal(kc);
                     }
-                    if (host && p.actorState != Actor.ActorState.Standing)
+                    if (host && p.actorState != Actor.ActorState.Alive)
                     {
                         var s = Capture(p, gidx);
                         s.VelX = 0f; s.VelY = 0f;
@@ -651,7 +651,7 @@ namespace BoomOnline.Game
                     // reports agree with it, so an older pre-stun sample cannot yank them back.
                     if (_knockHold.TryGetValue(gidx, out var hold) && hold.Active)
                     {
-                        if (p.actorState != Actor.ActorState.Standing || p.IsFrozen)
+                        if (p.actorState != Actor.ActorState.Alive || p.IsFrozen)
                             hold.Active = false;
                         else
                         {
@@ -710,9 +710,9 @@ namespace BoomOnline.Game
                     }
                 }
 
-                // Players who are not Standing are left to local simulation and receive no remote
+                // Players who are not Alive are left to local simulation and receive no remote
                 // position.
-                if (p.actorState == Actor.ActorState.Standing)
+                if (p.actorState == Actor.ActorState.Alive)
                     ApplyRemote(p, sampled, false);
             }
         }

@@ -28,7 +28,7 @@ namespace BoomOnline.Game
 
             // Death type 4 while the victim is still alive and not spawning in: a local victim is
             // only snapped to the reported position and stopped, and no death is played yet. The
-            // type 4 branch further down only runs once the victim is already Dead.
+            // type 4 branch further down runs for every other victim not yet Dead.
             if (deathType == 4
                 && victim.actorState != Actor.ActorState.Dead
                 && !victim.isSpawningIn)
@@ -43,10 +43,9 @@ namespace BoomOnline.Game
                 }
             }
 
-            // Every other kill, and a type 4 kill for a remote victim who is not yet Dead, is
-            // refused unless the victim is already Dead. The return value tells the caller whether
-            // the kill was applied.
-            if (victim.actorState != Actor.ActorState.Dead) return false;
+            // A kill for a victim who is already Dead is refused, so a repeated kill is not played
+            // twice. The return value tells the caller whether the kill was applied.
+            if (victim.actorState == Actor.ActorState.Dead) return false;
 
             if (deathType == 4)
             {

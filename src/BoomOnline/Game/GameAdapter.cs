@@ -272,6 +272,8 @@ public sealed partial class GameAdapter
             _resumePendingConns.Remove(conn);
             _armsByConn.Remove(conn);
         };
+        // A machine that arrives while a match runs is sent the level's state and weather.
+        session.PeerReady += (int conn) => { ResyncWorldStateTo(conn); ResyncWeatherTo(conn); };
     }
 
     public void Hook(Harmony harmony)
