@@ -67,7 +67,6 @@ public class GameManager : Singleton<GameManager>
     protected override void Awake()
     {
         base.Awake();
-        characters = new[] { Prefab<Character>("Character") };
         discPrefab = Prefab<Disc>("Disc");
         discPrefab.gameObject.AddComponent<Collider2D>();
     }
