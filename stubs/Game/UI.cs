@@ -223,8 +223,15 @@ public class UIManager : Singleton<UIManager>
         if (pause != null) PushMenu(pause, true);
     }
 
+    // The match is over: its players go, the main menu shows.
     public void QuitMatch()
     {
+        GameManager? gm = Singleton<GameManager>.Instance;
+        if (gm != null)
+        {
+            foreach (Player player in gm.players) if (player != null) Destroy(player.gameObject);
+            gm.players.Clear();
+        }
         while (menuStack.Count > 0) PopMenu(false);
         UIMenuBase? main = GetMenu(UIMenuBase.MenuType.Main);
         if (main != null) PushMenu(main, false);
@@ -345,6 +352,7 @@ public class UIMenuRoundEnd : UIMenuBase
     public IEnumerator ContinueToNextRound()
     {
         Singleton<UIManager>.Instance?.PopMenu(true);
+        Singleton<GameManager>.Instance?.PrepareRound();
         yield break;
     }
 }
@@ -367,7 +375,11 @@ public class UIMenuMatchEnd : UIMenuBase
     public void UIResponse_Quit() => Singleton<UIManager>.Instance?.QuitMatch();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UIResponse_Rematch() { }
+    public void UIResponse_Rematch()
+    {
+        UIManager? ui = Singleton<UIManager>.Instance;
+        ui?.StartCoroutine(ui.WaitForMatchStartThenClose(null, true));
+    }
 }
 
 public class UIMenuRoundTitles : UIMenuBase

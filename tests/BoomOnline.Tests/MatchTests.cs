@@ -299,7 +299,6 @@ public class MatchTests
         m.Bare.Do(_ => flow.BroadcastRoundStart(new RoundStart { RoundNumber = 1, SpawnSeed = 5 }));
         m.Until(() => m.Screen != UIMenuBase.MenuType.RoundEnd);
         Assert.Equal(5, m.Adapter.CurrentSpawnSeed);
-        m.Gm.PrepareRound();
         var titles = ((UIMenuRoundTitles)m.Ui.GetMenu(UIMenuBase.MenuType.RoundTitles)!).titleSequence!;
         m.Until(() => armed == 2);
         Assert.False(titles.isPlaying);
