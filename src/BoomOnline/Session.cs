@@ -715,7 +715,7 @@ namespace BoomOnline
             // Only one lobby search runs at a time, and none while the room directory is busy.
             if (_qmSearchTimer > 0f || _qmSearchInFlight || _room.Busy) return;
             _qmSearchTimer = QmSearchIntervalSeconds;
-            // Nearer passes first; from the third search on the search stays at the widest distance.
+            // Nearer passes first; from the third search on the search stays at the far distance.
             var dist = _qmSearchPass == 0 ? RoomSearchDistance.Close
                      : _qmSearchPass == 1 ? RoomSearchDistance.Default
                      : RoomSearchDistance.Far;
