@@ -38,6 +38,7 @@ public class BoomNetTests
         return (ushort)port;
     }
 
+    /// <summary>Runs tick until done holds; fails after ms milliseconds.</summary>
     internal static void Until(Func<bool> done, Action tick, int ms = 5000)
     {
         var clock = Stopwatch.StartNew();
@@ -45,7 +46,7 @@ public class BoomNetTests
         {
             Assert.True(clock.ElapsedMilliseconds < ms, "timed out");
             tick();
-            Thread.Sleep(5);
+            Thread.Sleep(2);
         }
     }
 

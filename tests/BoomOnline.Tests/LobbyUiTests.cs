@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -86,14 +85,11 @@ public sealed class LobbyUiTests : IDisposable
     /// <summary>Runs frames here and ticks the other machines until done holds; fails after 10 s.</summary>
     void Until(Func<bool> done, params Machine[] others)
     {
-        var clock = Stopwatch.StartNew();
-        while (!done())
+        BoomNetTests.Until(done, () =>
         {
-            Assert.True(clock.ElapsedMilliseconds < 10000, "timed out");
             Frame();
             foreach (Machine m in others) m.Tick();
-            Thread.Sleep(2);
-        }
+        }, 10000);
     }
 
     void Press(KeyCode key)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading;
 using Steamworks;
 using Xunit;
@@ -54,13 +53,7 @@ public sealed class Machine : IDisposable
     /// <summary>Ticks every machine until done holds; fails after 10 seconds.</summary>
     public static void Pump(Func<bool> done, params Machine[] machines)
     {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(clock.ElapsedMilliseconds < 10000, "timed out");
-            foreach (Machine m in machines) m.Tick();
-            Thread.Sleep(2);
-        }
+        BoomNetTests.Until(done, () => { foreach (Machine m in machines) m.Tick(); }, 10000);
     }
 
     /// <summary>Ticks every machine for a stretch of simulated seconds.</summary>

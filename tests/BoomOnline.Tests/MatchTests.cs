@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using BoomOnline.Game;
@@ -107,13 +106,11 @@ public sealed class Match : IDisposable
     /// <summary>Runs frames (each after <paramref name="each"/>) until done holds; fails after 10 seconds.</summary>
     public void Until(Func<bool> done, Action? each = null)
     {
-        var clock = Stopwatch.StartNew();
-        while (!done())
+        BoomNetTests.Until(done, () =>
         {
-            Assert.True(clock.ElapsedMilliseconds < 10000, "timed out");
             each?.Invoke();
             Frame();
-        }
+        }, 10000);
     }
 
     public void Dispose()
