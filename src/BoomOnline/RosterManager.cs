@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BoomNet;
 using BoomOnline.Slots;
 
@@ -305,7 +306,7 @@ namespace BoomOnline
                 _log?.Invoke($"[Roster] machine {hello.MachineId} '{hello.Name}' admitted (conn {conn})");
             }
 
-            _router.Send(conn, new RosterSnapshot { Slots = CopyViews() });
+            _router.Send(conn, new RosterSnapshot { Slots = _roster.Slots.ToArray() });
             foreach (Slot slot in _roster.Slots)
             {
                 if (slot.OwnerPeer != conn) continue;
@@ -450,13 +451,6 @@ namespace BoomOnline
             _viewScratch.Reset();
             slot.WriteView(_viewScratch);
             return Convert.ToBase64String(_viewScratch.Buffer, 0, _viewScratch.Length);
-        }
-
-        private Slot[] CopyViews()
-        {
-            var views = new Slot[_roster.Count];
-            for (int i = 0; i < views.Length; i++) views[i] = _roster.Slots[i];
-            return views;
         }
 
         private void SendPresence()
