@@ -279,7 +279,8 @@ namespace BoomOnline
         private void OnMachineHello(int conn, MachineHello hello)
         {
             if (!_isHost || Admitted(conn)) return;
-            if (_isConnBarred != null && _isConnBarred(conn)) { Refuse(conn, hello, Kicked.ReasonBanned); return; }
+            // A barred connection was told (Kicked) when it was barred and is dropped after its grace.
+            if (_isConnBarred != null && _isConnBarred(conn)) return;
 
             MachineInfo held = FindMachine(hello.MachineId);
             bool reclaim = held != null && held.Disconnected;

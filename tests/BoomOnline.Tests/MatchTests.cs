@@ -317,9 +317,41 @@ public class MatchTests
         m.Bare.Do(_ => flow.BroadcastRematch(new Rematch { SpawnSeed = 8 }));
         m.Until(() => m.Gm.players.Count == 2 && m.Player(1) != before);
         Assert.Equal((8, 1, (UIMenuBase.MenuType?)null), (m.Adapter.CurrentSpawnSeed, m.Gm.roundNumber, m.Screen));
+        m.Until(() => armed == 1);
+        Assert.False(titles.isPlaying);
+        m.Bare.Do(_ => flow.BroadcastRoundGo(1));
+        m.Until(() => titles.isPlaying);
         m.Bare.Do(_ => flow.BroadcastMatchQuitToLobby());
         m.Until(() => m.Screen == UIMenuBase.MenuType.Lobby);
         Assert.False(m.Adapter.IsNetworkedMatch);
+    }
+
+    [Fact]
+    public void TheHostHoldsEachRoundUntilTheClientArmsItAgainAfterARematch()
+    {
+        using var m = new Match(adapterHosts: true);
+        m.Start();
+        var titles = ((UIMenuRoundTitles)m.Ui.GetMenu(UIMenuBase.MenuType.RoundTitles)!).titleSequence!;
+        Action[] next =
+        {
+            () =>
+            {
+                AccessTools.Method(typeof(GameManager), "EndRound").Invoke(m.Gm, new object[] { true });
+                ((UIMenuRoundEnd)m.Ui.GetMenu(UIMenuBase.MenuType.RoundEnd)!).UIResponse_Continue();
+            },
+            () => ((UIMenuMatchEnd)m.Ui.GetMenu(UIMenuBase.MenuType.MatchEnd)!).UIResponse_Rematch(),
+            () => { },
+        };
+        foreach (Action go in next)
+        {
+            int round = m.Gm.roundNumber;
+            for (int i = 0; i < 5; i++) m.Frame();
+            Assert.False(titles.isPlaying);
+            m.Bare.Do(s => s.MatchFlow.SendRoundArm((byte)round));
+            m.Until(() => titles.isPlaying);
+            go();
+        }
+        Assert.Equal(1, m.Gm.roundNumber);
     }
 
     [Fact]

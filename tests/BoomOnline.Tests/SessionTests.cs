@@ -29,11 +29,14 @@ public class SessionTests : IDisposable
         return port;
     }
 
-    static byte? Join(Machine client, ushort port, params Machine[] others)
+    static byte? Join(Machine client, ushort port, params Machine[] others) =>
+        Join(client, s => s.JoinTcp("127.0.0.1", port), others);
+
+    static byte? Join(Machine client, Action<Session> join, params Machine[] others)
     {
         byte? kicked = null;
         client.Session.KickedByHost += reason => kicked = reason;
-        client.Do(s => s.JoinTcp("127.0.0.1", port));
+        client.Do(join);
         var all = others.Append(client).ToArray();
         Machine.Pump(() => kicked != null || client.Roster?.Machines.Any(m => m.MachineId == client.Id) == true, all);
         return kicked;
@@ -99,17 +102,37 @@ public class SessionTests : IDisposable
     }
 
     [Fact]
-    public void KickedMachineGoesOfflineAndIsRefusedAgain()
+    public void KickedMachineGoesOfflineIsRefusedOnceAndJoinsTheHostsNextRoom()
     {
-        var (host, client, port) = Room();
-        byte? reason = null;
-        client.Session.KickedByHost += r => reason = r;
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "boom-kick-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("BOOM_STEAM_DIR", dir);
+        try
+        {
+            Machine host = New("Hana"), client = New("Cato");
+            host.Do(s => { s.HostSteam(); s.Room.CreateRoom(8); });
+            Assert.Null(Join(client, s => s.JoinSteam(host.SteamId), host));
+            byte? reason = null;
+            client.Session.KickedByHost += r => reason = r;
 
-        Assert.True(host.Session.KickMachine(client.Id));
-        Machine.Pump(() => client.Session.Role == NetRole.Offline && host.Roster.Machines.Count == 1, host, client);
-        Assert.Equal(Kicked.ReasonKicked, reason);
+            Assert.True(host.Session.KickMachine(client.Id));
+            Machine.Pump(() => client.Session.Role == NetRole.Offline && host.Roster.Machines.Count == 1, host, client);
+            Assert.Equal(Kicked.ReasonKicked, reason);
 
-        Assert.Equal(Kicked.ReasonBanned, Join(client, port, host));
+            int told = 0;
+            client.Session.KickedByHost += _ => told++;
+            Assert.Equal(Kicked.ReasonBanned, Join(client, s => s.JoinSteam(host.SteamId), host));
+            Machine.Run(1f, host, client);
+            Assert.Equal(1, told);
+
+            host.Do(s => { s.Leave(); s.HostSteam(); s.Room.CreateRoom(8); });
+            Assert.Null(Join(client, s => s.JoinSteam(host.SteamId), host));
+        }
+        finally
+        {
+            Dispose();
+            _machines.Clear();
+            Environment.SetEnvironmentVariable("BOOM_STEAM_DIR", null);
+        }
     }
 
     [Fact]

@@ -800,6 +800,9 @@ namespace BoomOnline.Game
             // A rematch also rolls a new seed before flushing, so a resuming machine joins with
             // the rematch's seed.
             _currentSpawnSeed = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
+            // The rematch counts its rounds from 1 again, so the round gate starts over too.
+            _releasedRound = -1;
+            _armsByConn.Clear();
             _session.MatchFlow?.BroadcastRematch(new Rematch
             {
                 RoundNumber = (byte)(gm != null ? gm.roundNumber : 0),
@@ -840,6 +843,7 @@ namespace BoomOnline.Game
         {
             _session.Roster?.UnbenchReconnected();
             _currentSpawnSeed = msg.SpawnSeed;
+            _goRound = -1; // the rematch's rounds count from 1 again
             // Mark the client as advancing and clear any unlock reveal that could block it.
             _clientAdvancing = true;
             DismissClientUnlockReveal();
