@@ -87,13 +87,18 @@ internal static class MatchCommands
         p.transform.position = new Vector3(x, y, p.transform.position.z);
     }
 
-    // The players, then the discs, decoys, powerups, floors and obstacles this machine shows.
+    // The round, its points and the match's winners, the players, then the discs, decoys,
+    // powerups, floors and obstacles this machine shows.
     static void See()
     {
-        foreach (Player p in Singleton<GameManager>.Instance?.players.Where(p => p != null) ?? Enumerable.Empty<Player>())
+        GameManager? gm = Singleton<GameManager>.Instance;
+        if (gm != null)
+            Console.WriteLine($"round {gm.roundNumber} ({gm.gameState}), points {string.Join(", ", gm.matchScores.Select(s => $"Player{s.Key} {s.Value.Points}"))}"
+                + (gm.matchWinners.Count > 0 ? ", winners " + string.Join(" ", gm.matchWinners.Select(w => "Player" + w)) : ""));
+        foreach (Player p in gm?.players.Where(p => p != null) ?? Enumerable.Empty<Player>())
             Console.WriteLine($"{p.name}{(p.GetComponent<RemotePlayerMarker>() != null ? " (remote)" : "")} {Pos(p)} {p.actorState}"
                 + $" discs {p.HasDiscs}{(p.IsShielded ? " shielded" : "")}{(p.activePowerup != 0 ? " " + p.activePowerup : "")}"
-                + $"{(p.IsDashing ? " dashing" : "")} \"{p.alertBar?.text?.text}\"");
+                + $"{(p.IsDashing ? " dashing" : "")} \"{p.alertBar?.text?.text}\"{(p.awards.Count > 0 ? " awards: " + string.Join(", ", p.awards.Select(a => a.title)) : "")}");
         foreach (Disc d in Object.FindObjectsOfType<Disc>())
             Console.WriteLine($"{Id(d)} {Pos(d)} {d.movement} owner {(d.DiscOwner != null ? d.DiscOwner.name : "-")}");
         foreach (Decoy d in Object.FindObjectsOfType<Decoy>()) Console.WriteLine($"{Id(d)} {Pos(d)} {d.actorState}");

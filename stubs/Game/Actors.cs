@@ -122,6 +122,7 @@ public class Player : Actor
     private Collider2D? shieldCollider;
     private Component? reviveTimeUI;
     private EventInstance reviveSFXInstance;
+    internal int kills, deaths, throws; // the match's counts, for its awards
 
     public void SetKiller(Actor killer, KillerType killerType, float delay = 0f)
     {
@@ -159,8 +160,16 @@ public class Player : Actor
 
     public void StartPushback(Vector2 direction, float duration, float stunDuration) { }
 
+    // A death is counted, and the game checks who is left standing.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Die(DeathType deathType) => base.Die(deathType);
+    public override void Die(DeathType deathType)
+    {
+        base.Die(deathType);
+        deaths++;
+        if (killer is Player k && k != this) k.kills++;
+        GameManager? gm = Singleton<GameManager>.Instance;
+        if (gm != null && gm.gameState == GameManager.GameState.Playing) gm.StartCoroutine(gm.CheckPlayersLeftStanding());
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Init(int startDiscs, bool respawn, bool spawnNewDisc, bool resetPosition)
@@ -204,6 +213,7 @@ public class Player : Actor
         disc.aimPower = aimPower;
         disc.movement = Projectile.Movement.Thrown;
         HasDiscs--;
+        throws++;
         thrownDiscs.Add(disc);
         gm.activeDiscs.Add(disc);
         return true;

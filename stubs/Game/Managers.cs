@@ -62,6 +62,7 @@ public class GameManager : Singleton<GameManager>
     public GameObject? impactLineMini;
     private CircleWipe? victoryCircleWipe;
     private static GameObject? prefabs;
+    private bool roundOver;
 
     // The game's prefabs sit under an inactive root, as assets do: no scene search finds them.
     protected override void Awake()
@@ -122,11 +123,15 @@ public class GameManager : Singleton<GameManager>
         activeDecoys.Add(decoy);
     }
 
-    // A round starts on a fresh level: the arena cleared, each player spawned with one disc on
-    // its (shuffled) spawn point and readied, then the round titles.
+    // A round starts on a fresh level, over a few frames: SETUP (the arena cleared), Loading (the
+    // playlist's next level), Ready (each player spawned with one disc on its (shuffled) spawn point
+    // and readied), then Playing with the round titles.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PrepareRound()
     {
+        StopAllCoroutines();
+        gameState = GameState.SETUP;
+        roundOver = false;
         roundNumber++;
         foreach (Disc disc in activeDiscs) if (disc != null) Destroy(disc.gameObject);
         foreach (Decoy decoy in activeDecoys) if (decoy != null) Destroy(decoy.gameObject);
@@ -134,7 +139,16 @@ public class GameManager : Singleton<GameManager>
         activeDiscs.Clear();
         activeDecoys.Clear();
         spawnedPowerups.Clear();
+        StartCoroutine(RoundPreparation());
+    }
+
+    private IEnumerator RoundPreparation()
+    {
+        yield return null;
+        gameState = GameState.Loading;
         Level? level = Singleton<LevelManager>.Instance?.LoadLevel();
+        yield return null;
+        gameState = GameState.Ready;
         List<Transform> spawns = level != null ? level.playerSpawnPoints : new List<Transform>();
         level?.ShuffleSpawnPoints(spawns);
         for (int i = 0; i < players.Count; i++)
@@ -143,27 +157,65 @@ public class GameManager : Singleton<GameManager>
             players[i].Init(1, false, false, true);
             players[i].GetReady();
         }
+        yield return null;
         gameState = GameState.Playing;
         (Singleton<UIManager>.Instance?.GetMenu(UIMenuBase.MenuType.RoundTitles) as UIMenuRoundTitles)?.ShowRoundTitles();
     }
 
+    // After a death: once no two opponents stand, the round is over. Each player still standing
+    // scores a point, and the players at the match's score goal are its winners.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public IEnumerator CheckPlayersLeftStanding() { yield break; }
+    public IEnumerator CheckPlayersLeftStanding()
+    {
+        List<Player> standing = players.FindAll(p => p != null && p.actorState == Actor.ActorState.Alive);
+        if (roundOver || gameState != GameState.Playing || standing.Exists(a => standing.Exists(b => AreOpponents(a, b)))) yield break;
+        foreach (Player p in standing) matchScores[p.playerID].Points++;
+        int goal = Singleton<SettingsManager>.Instance?.matchScoreGoal ?? 5;
+        matchWinners.Clear();
+        foreach (KeyValuePair<int, MatchScore> row in matchScores) if (row.Value.Points >= goal) matchWinners.Add(row.Key);
+        EndRound(true);
+    }
 
+    // The match is won: after a moment on the round's results, the match-end screen.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public IEnumerator EndMatch() { yield break; }
+    public IEnumerator EndMatch()
+    {
+        yield return new WaitForSeconds(2f);
+        UIManager? ui = Singleton<UIManager>.Instance;
+        UIMenuBase? matchEnd = ui?.GetMenu(UIMenuBase.MenuType.MatchEnd);
+        if (ui == null || matchEnd == null) yield break;
+        if (ui.GetCurrentMenu()?.MenuID == UIMenuBase.MenuType.RoundEnd) ui.PopMenu(true);
+        ui.PushMenu(matchEnd, true);
+    }
 
-    // The round is over: the round-end screen shows the scores.
+    // The round is over: the round-end screen shows the scores. A single winner ends the match; a
+    // tie plays on.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void EndRound(bool showVictoryWipe)
     {
+        roundOver = true;
         UIManager? ui = Singleton<UIManager>.Instance;
         UIMenuBase? roundEnd = ui?.GetMenu(UIMenuBase.MenuType.RoundEnd);
         if (ui != null && roundEnd != null && ui.GetCurrentMenu() != roundEnd) ui.PushMenu(roundEnd, true);
+        if (matchWinners.Count == 1) StartCoroutine(EndMatch());
     }
 
+    // Each award goes to the players with the match's highest count of its kind, if above 0.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GiveAwardsToPlayers() { }
+    public void GiveAwardsToPlayers()
+    {
+        foreach (Player p in players) p.awards.Clear();
+        Award(MatchAward.MostKills, p => p.kills);
+        Award(MatchAward.MostDeaths, p => p.deaths);
+        Award(MatchAward.MostThrows, p => p.throws);
+    }
+
+    private void Award(MatchAward award, System.Func<Player, int> count)
+    {
+        int most = 0;
+        foreach (Player p in players) most = Mathf.Max(most, count(p));
+        foreach (Player p in players) if (most > 0 && count(p) == most) p.awards.Add(award);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RespawnPlayer(Player player) { }
@@ -200,13 +252,22 @@ public class LevelManager : Singleton<LevelManager>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() { }
 
+    // The match's levels in play order: every level of the game.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BuildMatchPlaylist() { }
+    public void BuildMatchPlaylist()
+    {
+        matchPlaylist = new List<LevelAsset>(levelAssets);
+        matchIndex = 0;
+    }
 
+    // The game's levels: a few plain ones, for every match type.
     protected override void Awake()
     {
         base.Awake();
         powerupPrefab = GameManager.Prefab<Powerup>("Powerup").gameObject;
+        var allTypes = (SettingsManager.MatchType[])System.Enum.GetValues(typeof(SettingsManager.MatchType));
+        for (int i = 0; i < 4; i++)
+            levelAssets.Add(new LevelAsset { name = "Level" + i, path = "Levels/Level" + i, complexity = LevelAsset.Complexity.Normal, supportedMatchTypes = new(allTypes) });
     }
 
     // A box of a random power at a random spot, listed in the game's spawned powerups.
@@ -221,9 +282,11 @@ public class LevelManager : Singleton<LevelManager>
         gm.spawnedPowerups.Add(box);
     }
 
-    // The stand-in's level load: one plain level of named objects, the same on every machine.
+    // The stand-in's level load: the playlist's next level, each one the same plain level of named
+    // objects on every machine.
     internal Level LoadLevel()
     {
+        if (matchPlaylist.Count > 0) currentScene = matchPlaylist[matchIndex++ % matchPlaylist.Count].path;
         if (level != null) DestroyImmediate(level.gameObject);
         level = new GameObject("Level").AddComponent<Level>();
         for (int i = 0; i < 4; i++)

@@ -107,7 +107,9 @@ public class UIManager : Singleton<UIManager>
         roundEnd.continueButton = Button(roundEnd.transform, "Wrapper/Footer/BTN_Continue", "CONTINUE");
         roundEnd.continueButton.onClick.AddListener(roundEnd.UIResponse_Continue);
         roundEnd.replayButton = Button(roundEnd.transform, "Wrapper/Footer/BTN_Replay", "REPLAY");
-        roundEnd.quitButton = Button(roundEnd.transform, "Wrapper/Footer/BTN_Quit", "QUIT").gameObject;
+        UnityEngine.UI.Button roundEndQuit = Button(roundEnd.transform, "Wrapper/Footer/BTN_Quit", "QUIT");
+        roundEndQuit.onClick.AddListener(roundEnd.UIResponse_Quit);
+        roundEnd.quitButton = roundEndQuit.gameObject;
         roundEnd.continueSpinner = Node(roundEnd.transform, "Wrapper/Footer/ContinueSpinner").gameObject;
 
         UIMenuMatchEnd matchEnd = AddMenu<UIMenuMatchEnd>(UIMenuBase.MenuType.MatchEnd, "MATCH OVER");
@@ -229,6 +231,7 @@ public class UIManager : Singleton<UIManager>
         GameManager? gm = Singleton<GameManager>.Instance;
         if (gm != null)
         {
+            gm.StopAllCoroutines();
             foreach (Player player in gm.players) if (player != null) Destroy(player.gameObject);
             gm.players.Clear();
         }
@@ -237,7 +240,7 @@ public class UIManager : Singleton<UIManager>
         if (main != null) PushMenu(main, false);
     }
 
-    // The match starts (or starts over): a Player per ready lobby row, then the first round.
+    // The match starts (or starts over): a Player per ready lobby row, the playlist, then the first round.
     public IEnumerator WaitForMatchStartThenClose(UIMenuBase? menuAfter, bool fadeOut)
     {
         while (menuStack.Count > 0) PopMenu(false);
@@ -247,9 +250,11 @@ public class UIManager : Singleton<UIManager>
         foreach (Player old in gm.players) if (old != null) Destroy(old.gameObject);
         gm.players.Clear();
         gm.matchScores.Clear();
+        gm.matchWinners.Clear();
         gm.roundNumber = 0;
         foreach (UILobbyPlayer row in lobby.uiPlayers)
             if (row.readyState == UILobbyPlayer.ReadyState.Ready) gm.CreatePlayer(row);
+        Singleton<LevelManager>.Instance?.BuildMatchPlaylist();
         gm.PrepareRound();
     }
 
@@ -339,8 +344,14 @@ public class UIMenuRoundEnd : UIMenuBase
 
     private void Awake() => canvasGroup = GetComponent<CanvasGroup>();
 
+    // The round's results, with the menu's buttons.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Init() { }
+    public override void Init()
+    {
+        continueButton?.gameObject.SetActive(true);
+        replayButton?.gameObject.SetActive(true);
+        quitButton?.SetActive(true);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UIResponse_Quit() => Singleton<UIManager>.Instance?.QuitMatch();
@@ -366,8 +377,9 @@ public class UIMenuMatchEnd : UIMenuBase
 {
     public Texture? backgroundTexture;
 
+    // The match's results: the awards are given as the screen opens.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Init() { }
+    public override void Init() => Singleton<GameManager>.Instance?.GiveAwardsToPlayers();
 
     public void SetBackgroundTexture(Texture? texture) => backgroundTexture = texture;
 

@@ -78,7 +78,7 @@ public sealed class Match : IDisposable
         if (_adapterHosts) ((UIMenuMatchSettings)Ui.GetMenu(UIMenuBase.MenuType.MatchSettings)!).UIResponse_Fight();
         else Bare.Do(s => s.Roster.BroadcastMatchStart(new MatchStart
             { MatchType = 1, LevelIndex = 3, SpawnSeed = 99, CanThrowDiscs = false, EdgeProtection = 2, MatchScoreGoal = 9 }));
-        Until(() => BareStart != null && Gm.players.Count == 2);
+        Until(() => BareStart != null && Gm.players.Count == 2 && Gm.gameState == GameManager.GameState.Playing);
     }
 
     public Machine Add(string name)
@@ -134,6 +134,7 @@ public class MatchTests
         settings.MatchSettings!.canThrowDiscs = false;
         settings.matchScoreGoal = 9;
         List<LevelAsset> levels = Singleton<LevelManager>.Instance!.levelAssets;
+        levels.Clear();
         levels.AddRange(new[] { new LevelAsset(), new LevelAsset(), new LevelAsset() });
         levels[2].supportedMatchTypes.Add(SettingsManager.MatchType.Deathmatch);
 
@@ -292,10 +293,16 @@ public class MatchTests
         m.Until(() => m.Screen == UIMenuBase.MenuType.RoundEnd);
         Assert.Equal((2, 1), (m.Gm.matchScores[1].Points, m.Gm.matchWinners.Single()));
 
-        // The next round starts on the host's seed, and its titles hold until the host's go.
-        m.Bare.Do(_ => flow.BroadcastRoundStart(new RoundStart { RoundNumber = 1, SpawnSeed = 5 }));
-        m.Until(() => m.Screen != UIMenuBase.MenuType.RoundEnd);
+        // The next round starts on the host's seed and the host's powers, and its titles hold until
+        // the host's go.
+        m.Bare.Do(_ =>
+        {
+            flow.BroadcastRoundStart(new RoundStart { RoundNumber = 1, SpawnSeed = 5 });
+            flow.BroadcastPowerLoadouts(new PowerLoadouts { Players = new[] { new PlayerLoadout { Global = 1, ActiveFlags = (uint)PowerupType.Fire } } });
+        });
+        m.Until(() => m.Screen != UIMenuBase.MenuType.RoundEnd && m.Gm.gameState == GameManager.GameState.Playing);
         Assert.Equal(5, m.Adapter.CurrentSpawnSeed);
+        Assert.Equal(PowerupType.Fire, m.Player(1).activePowerup);
         var titles = ((UIMenuRoundTitles)m.Ui.GetMenu(UIMenuBase.MenuType.RoundTitles)!).titleSequence!;
         m.Until(() => armed == 2);
         Assert.False(titles.isPlaying);
@@ -309,7 +316,6 @@ public class MatchTests
             flow.BroadcastMatchEnd(new MatchEnd { RoundNumber = 2 });
         });
         m.Until(() => m.Screen == UIMenuBase.MenuType.MatchEnd);
-        m.Gm.GiveAwardsToPlayers();
         Assert.Equal(new[] { MatchAward.MostKills }, m.Player(1).awards);
 
         // A rematch starts the match over; quitting to the lobby takes the room back to it.
@@ -324,6 +330,54 @@ public class MatchTests
         m.Bare.Do(_ => flow.BroadcastMatchQuitToLobby());
         m.Until(() => m.Screen == UIMenuBase.MenuType.Lobby);
         Assert.False(m.Adapter.IsNetworkedMatch);
+    }
+
+    [Fact]
+    public void AKillOnTheHostEndsTheRoundWithItsPointAndTheGoalEndsTheMatchWithItsAwards()
+    {
+        using var m = new Match(adapterHosts: true);
+        Singleton<SettingsManager>.Instance!.matchScoreGoal = 1;
+        m.Start();
+        MatchFlowManager flow = m.Bare.Session.MatchFlow;
+        RoundEnd? end = null;
+        MatchAwards? awards = null;
+        bool over = false;
+        flow.RoundEndReceived += e => end = e;
+        flow.MatchAwardsReceived += a => awards = a;
+        flow.MatchEndReceived += _ => over = true;
+
+        m.Player(1).SetKiller(m.Player(0), Actor.KillerType.Disc);
+        m.Player(1).Die(Actor.DeathType.Disc);
+        m.Until(() => end != null && over);
+
+        Assert.Equal(UIMenuBase.MenuType.MatchEnd, m.Screen);
+        Assert.True(end!.MatchOver);
+        Assert.Equal(new byte[] { 0 }, end.Winners);
+        Assert.Equal(new[] { (0, 1), (1, 0) }, end.Scores.Select(r => ((int)r.RowId, (int)r.Points)));
+        Assert.Equal(new[] { new byte[] { 1 }, new byte[] { 0 } }, awards!.Players.Select(p => p.AwardIds));
+    }
+
+    [Fact]
+    public void AClientThatRejoinsTakesTheHostsRoundCountLevelAndScoresAtTheNextRound()
+    {
+        using var m = new Match(adapterHosts: false);
+        m.Start();
+        m.Bare.Roster.HoldSlotsOnPeerLeft = true; // as the host's plug-in holds them during a match
+        m.Here(s => s.Leave());
+        m.Until(() => m.Bare.Roster.Get(1).Disconnected);
+        m.Here(s => s.JoinTcp("127.0.0.1", m.Port));
+        m.Until(() => m.Plugin.Session.Roster?.IsLocal(1) == true);
+
+        int conn = m.Bare.Roster.ConnOfMachine(m.Id);
+        m.Bare.Do(s => s.MatchFlow.SendMatchResume(conn, new MatchResumeGo
+        {
+            Start = m.BareStart!, RoundNumber = 3, MatchIndex = 2, PlaylistIndices = new byte[] { 3, 2, 1, 0 },
+            Scores = new[] { new RoundScore { RowId = 0, Points = 2 }, new RoundScore { RowId = 1, Points = 1 } },
+        }));
+        m.Until(() => m.Gm.roundNumber == 4 && m.Gm.gameState == GameManager.GameState.Playing);
+
+        Assert.Equal((2, 1), (m.Gm.matchScores[0].Points, m.Gm.matchScores[1].Points));
+        Assert.Equal("Levels/Level1", Singleton<LevelManager>.Instance!.currentScene);
     }
 
     [Fact]
