@@ -1,5 +1,6 @@
 // Stand-in for the game: its actors (Actor, Player, Decoy) and their input, with only what BoomOnline calls.
 // Plain state holders: nothing moves, collides or scores by itself. Methods the mod patches are NoInlining.
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using FMOD.Studio;
@@ -56,14 +57,23 @@ public class Actor : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void OnDamageColliderStay(Collider2D collider) { }
 
+    // A swing meets another's melee collider or a disc: the swing ends there.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void OnMeleeColliderTriggered(Collider2D collider) { }
+    protected void OnMeleeColliderTriggered(Collider2D collider)
+    {
+        if (collider.CompareTag("MeleeCollider") || collider.CompareTag("Disc")) meleeTimer = 0f;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CollisionEnter2D(Vector2 normal, Collider2D collider) { }
 
+    // Into a teleportal: out of its exit.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void OnTriggerEnter2D(Collider2D collider) { }
+    protected void OnTriggerEnter2D(Collider2D collider)
+    {
+        Teleportal? portal = collider.CompareTag("Teleportal") ? collider.GetComponent<Teleportal>() : null;
+        if (portal?.exit != null) transform.position = portal.exit.transform.position;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void OnTriggerStay2D(Collider2D collider) { }
@@ -118,6 +128,7 @@ public class Player : Actor
     public KillerType killerType;
     public Actor? fireOwner;
     private float timeSinceLastSkullPFX;
+    private float deadFor;
     private float retrieveChargeDuration = 1f;
     private Collider2D? shieldCollider;
     private Component? reviveTimeUI;
@@ -141,6 +152,15 @@ public class Player : Actor
 
     public void PickUpMiniDisc(Collider2D discCollider) => HasDiscs++;
 
+    // The game's clocks: the time since the last skull counts up; a death plays out for a second,
+    // then the body waits to come back (revived or respawned).
+    private void Update()
+    {
+        timeSinceLastSkullPFX += Time.deltaTime;
+        deadFor = actorState == ActorState.Dead ? deadFor + Time.deltaTime : 0f;
+        if (deadFor >= 1f) actorState = ActorState.Respawning;
+    }
+
     public void DisableColliders() { }
 
     public void Aim() => IsAiming = true;
@@ -162,21 +182,33 @@ public class Player : Actor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Die(DeathType deathType) => base.Die(deathType);
 
+    // The player (re)starts alive with its discs, and a new one in hand if asked.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Init(int startDiscs, bool respawn, bool spawnNewDisc, bool resetPosition)
     {
         actorState = ActorState.Alive;
-        HasDiscs = startDiscs;
+        HasDiscs = startDiscs + (spawnNewDisc ? 1 : 0);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate() { }
 
+    // A teammate over the body adds this frame to its revive dial.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AddReviveTime() { }
+    public void AddReviveTime()
+    {
+        reviveTimer += Time.deltaTime;
+        gettingRevivedThisFrame = true;
+    }
 
+    // The body gets up where it lies, with the discs it has: out of the dead (Disabled), then
+    // started again as a respawn without a new disc.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Revive() => actorState = ActorState.Alive;
+    public void Revive()
+    {
+        actorState = ActorState.Disabled;
+        Init(HasDiscs, true, false, false);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PushBackNearbyPlayers() { }
@@ -184,8 +216,14 @@ public class Player : Actor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartFall() { }
 
+    // A swing of a living player: its melee collider is out for the swing's time.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Attack() => actorState == ActorState.Alive;
+    public bool Attack()
+    {
+        if (actorState != ActorState.Alive) return false;
+        meleeTimer = 0.25f;
+        return true;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetDisarmed(Vector3 disarmDirection) { }
@@ -200,6 +238,13 @@ public class Player : Actor
         Disc disc = Instantiate(gm.discPrefab, transform.position, Quaternion.identity);
         disc.DiscOwner = this;
         disc.discPowerup = activePowerup;
+        if (activePowerup.HasPowerup(PowerupType.Explosive) && disc.grenadeInstance != null)
+        {
+            // An explosive disc flies with its grenade armed.
+            disc.grenadeInstance.parentDisc = disc;
+            disc.grenadeInstance.discOwner = this;
+            disc.grenadeInstance.gameObject.SetActive(true);
+        }
         disc.throwDirection = lastInputMove;
         disc.aimPower = aimPower;
         disc.movement = Projectile.Movement.Thrown;
@@ -220,8 +265,9 @@ public class Player : Actor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateDecoy() { }
 
+    // A skull rises from the player's shadow: the time since the last one starts over.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void EmitSkullParticle() { }
+    public void EmitSkullParticle() => timeSinceLastSkullPFX = 0f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetReady() { }
@@ -233,18 +279,35 @@ public class Player : Actor
     protected void OnShieldColliderStay(Collider2D collider) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StartShield(bool playSound) { }
+    public void StartShield(bool playSound) => IsShielded = true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShieldTakesDamage() { }
 
     private void StopShield() { }
 
+    // With the teleport power, the player blinks to its last thrown disc.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Teleport() => false;
+    public bool Teleport()
+    {
+        if (!activePowerup.HasPowerup(PowerupType.Teleport) || thrownDiscs.Count == 0) return false;
+        transform.position = thrownDiscs[^1].transform.position;
+        return true;
+    }
 
+    // A wave: the player shows off for a second.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Wave() { }
+    public void Wave()
+    {
+        isShowingOff = true;
+        StartCoroutine(ShowOff());
+    }
+
+    private IEnumerator ShowOff()
+    {
+        yield return new WaitForSeconds(1f);
+        isShowingOff = false;
+    }
 }
 
 public class Decoy : Actor

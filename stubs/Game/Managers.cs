@@ -69,6 +69,15 @@ public class GameManager : Singleton<GameManager>
         base.Awake();
         discPrefab = Prefab<Disc>("Disc");
         discPrefab.gameObject.AddComponent<Collider2D>();
+        discPrefab.gameObject.tag = "Disc";
+        discPrefab.gameObject.layer = LayerMask.NameToLayer("Projectile");
+        // Each disc carries its grenade, unarmed until an explosive disc is thrown.
+        discPrefab.grenadeInstance = new GameObject("Grenade").AddComponent<Grenade>();
+        discPrefab.grenadeInstance.transform.SetParent(discPrefab.transform, false);
+        discPrefab.grenadeInstance.gameObject.SetActive(false);
+        explosionPrefab = Prefab<Explosion>("Explosion");
+        explosionFirePrefab = Prefab<Explosion>("ExplosionFire");
+        explosionFreezePrefab = Prefab<Explosion>("ExplosionFreeze");
     }
 
     internal static T Prefab<T>(string name) where T : Component
@@ -99,6 +108,9 @@ public class GameManager : Singleton<GameManager>
         player.playerInput.player = player;
         player.interpolatedTransform = go.AddComponent<InterpolatedTransform>();
         player.physicsCollider = go.AddComponent<Collider2D>();
+        var melee = new GameObject("MeleeCollider" + lobbyPlayer.playerID) { tag = "MeleeCollider" };
+        melee.transform.SetParent(go.transform, false);
+        melee.AddComponent<Collider2D>();
         if (lobbyPlayer.playerType == PlayerType.Computer) go.AddComponent<PlayerAI>();
         else go.AddComponent<RewiredController>();
         if (lobbyPlayer.character != null) player.character = Instantiate(lobbyPlayer.character, go.transform, false);
@@ -165,8 +177,13 @@ public class GameManager : Singleton<GameManager>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GiveAwardsToPlayers() { }
 
+    // A dead player comes back: its body cleared (Disabled), then spawned again with a new disc.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RespawnPlayer(Player player) { }
+    public void RespawnPlayer(Player player)
+    {
+        player.actorState = Actor.ActorState.Disabled;
+        player.Init(0, true, true, true);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Pause() { }
@@ -231,6 +248,12 @@ public class LevelManager : Singleton<LevelManager>
         level.allFallingFloors = new[] { Place("FallingFloor0", -3, 0).AddComponent<FallingFloor>(), Place("FallingFloor1", 3, 0).AddComponent<FallingFloor>() };
         level.allInteractiveObstacles.Add(Place("Obstacle0", 0, 3).AddComponent<DestructableObstacle>());
         level.allInteractiveObstacles.Add(Place("Obstacle1", 0, -3).AddComponent<DestructableObstacle>());
+        Place("Plant0", -6, 0).AddComponent<Plant>();
+        Place("TrapFloor0", 6, 0).AddComponent<TrapFloor>();
+        level.allSwitches = new[] { Place("Switch0", 0, 0).AddComponent<Switch>() };
+        level.allTeleportals = new[] { Place("Teleportal0", -3, 3).AddComponent<Teleportal>(), Place("Teleportal1", 3, -3).AddComponent<Teleportal>() };
+        foreach (Teleportal portal in level.allTeleportals) { portal.gameObject.tag = "Teleportal"; portal.gameObject.AddComponent<Collider2D>(); }
+        (level.allTeleportals[0].exit, level.allTeleportals[1].exit) = (level.allTeleportals[1], level.allTeleportals[0]);
         level.Init();
         return level;
     }

@@ -24,8 +24,13 @@ public class Projectile : MonoBehaviour
     public Vector2 velocityStored;
     public Color projectileColor = Color.white;
 
+    // Into a teleportal: out of its exit.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void OnTriggerEnter2D(Collider2D collider) { }
+    protected void OnTriggerEnter2D(Collider2D collider)
+    {
+        Teleportal? portal = collider.CompareTag("Teleportal") ? collider.GetComponent<Teleportal>() : null;
+        if (portal?.exit != null) transform.position = portal.exit.transform.position;
+    }
 }
 
 public class Disc : Projectile
@@ -84,8 +89,20 @@ public class Grenade : MonoBehaviour
     public Disc? parentDisc;
     public Player? discOwner;
 
+    // The grenade blows where it is: an explosion of its thrower's joins the game's active
+    // explosives, and the grenade is spent.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Explode() { }
+    public void Explode()
+    {
+        GameManager? gm = Singleton<GameManager>.Instance;
+        if (gm?.explosionPrefab != null)
+        {
+            Explosion boom = ObjectPoolExtensions.Spawn(gm.explosionPrefab, transform.position, Quaternion.identity);
+            boom.owner = discOwner;
+            gm.activeExplosives.Add(boom.gameObject);
+        }
+        gameObject.SetActive(false);
+    }
 }
 
 public class Explosion : MonoBehaviour
