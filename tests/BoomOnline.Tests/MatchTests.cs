@@ -195,6 +195,21 @@ public class MatchTests
     }
 
     [Fact]
+    public void ARevivalDialTheHostStreamsHoldsOnTheClientsBodyThroughItsFrames()
+    {
+        using var m = new Match(adapterHosts: false);
+        m.Start();
+        Player body = m.Player(0);
+        body.actorState = Actor.ActorState.Respawning; // dead, waiting to come back
+        m.Until(() => body.reviveTimer == 1.5f, () => m.Bare.Do(s => s.Combat.BroadcastReviveTick(0, 1.5f)));
+
+        body.gettingRevivedThisFrame = false;
+        m.Frame();
+        Assert.True(body.gettingRevivedThisFrame);
+        Assert.Equal(1.5f, body.reviveTimer);
+    }
+
+    [Fact]
     public void ADiscThrownOnTheHostSpawnsOnTheClientAndItsDespawnFollows()
     {
         using var m = new Match(adapterHosts: true);

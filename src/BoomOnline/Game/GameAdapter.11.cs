@@ -636,11 +636,11 @@ namespace BoomOnline.Game
             GameAdapter ad = GameAdapter.Active;
             if (ad == null || !ad.NetworkedStart || ad.HostRole)
                 return;
-            if (__instance.actorState != Actor.ActorState.Disabled)
+            if (__instance.actorState != Actor.ActorState.Respawning)
                 return;
             if (!ad.IsStreamOwnedDial(__instance.playerID))
                 return;
-            // For a stream-owned dial on a disabled client player, the timer is saved and the
+            // For a stream-owned dial on a respawning client player, the timer is saved and the
             // player is flagged as being revived. Native FixedUpdate then cannot decay it, and the
             // postfix puts back the streamed value.
             __state = __instance.reviveTimer;
