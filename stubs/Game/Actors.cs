@@ -9,7 +9,8 @@ using UnityEngine;
 public class Actor : MonoBehaviour
 {
     public enum ActorState { Alive, dying, Dead, Respawning, Disabled }
-    public enum DeathType { Disc, Melee, Blunt, Slice, Impale, OnFire, Electrocute, Expire, OutOfBounds }
+    // 4 is a fall off the level: the kill relay reads it by value.
+    public enum DeathType { Disc, Melee, Blunt, Slice, Fall, Impale, OnFire, Electrocute, Expire, OutOfBounds }
     public enum KillerType { Disc, GoldenDisc, Melee, Shield, OnFire, Electrocute, Impale, Other }
 
     public static float reviveDuration = 3f;
