@@ -71,10 +71,7 @@ public class Actor : MonoBehaviour
     // Into a teleportal: out of its exit.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void OnTriggerEnter2D(Collider2D collider)
-    {
-        Teleportal? portal = collider.CompareTag("Teleportal") ? collider.GetComponent<Teleportal>() : null;
-        if (portal?.exit != null) transform.position = portal.exit.transform.position;
-    }
+        => Teleportal.SendThrough(collider, transform);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void OnTriggerStay2D(Collider2D collider) { }

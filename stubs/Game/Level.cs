@@ -186,4 +186,11 @@ public class Teleportal : MonoBehaviour
     public Color lastFlashColor;
 
     public void Flash(Color color) => lastFlashColor = color;
+
+    // What enters a teleportal comes out of its exit.
+    internal static void SendThrough(Collider2D collider, Transform traveller)
+    {
+        Teleportal? portal = collider.CompareTag("Teleportal") ? collider.GetComponent<Teleportal>() : null;
+        if (portal?.exit != null) traveller.position = portal.exit.transform.position;
+    }
 }

@@ -27,10 +27,7 @@ public class Projectile : MonoBehaviour
     // Into a teleportal: out of its exit.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void OnTriggerEnter2D(Collider2D collider)
-    {
-        Teleportal? portal = collider.CompareTag("Teleportal") ? collider.GetComponent<Teleportal>() : null;
-        if (portal?.exit != null) transform.position = portal.exit.transform.position;
-    }
+        => Teleportal.SendThrough(collider, transform);
 }
 
 public class Disc : Projectile

@@ -42,6 +42,19 @@ public class SessionTests : IDisposable
         return kicked;
     }
 
+    /// <summary>Runs a test's machines through the Steam stand-in, in a lobby folder of its own.</summary>
+    void OnSteam(Action body)
+    {
+        Environment.SetEnvironmentVariable("BOOM_STEAM_DIR", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "boom-steam-" + Guid.NewGuid().ToString("N")));
+        try { body(); }
+        finally
+        {
+            Dispose();
+            _machines.Clear();
+            Environment.SetEnvironmentVariable("BOOM_STEAM_DIR", null);
+        }
+    }
+
     (Machine host, Machine client, ushort port) Room()
     {
         Machine host = New("Hana"), client = New("Cato");
@@ -104,9 +117,7 @@ public class SessionTests : IDisposable
     [Fact]
     public void KickedMachineGoesOfflineIsRefusedOnceAndJoinsTheHostsNextRoom()
     {
-        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "boom-kick-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("BOOM_STEAM_DIR", dir);
-        try
+        OnSteam(() =>
         {
             Machine host = New("Hana"), client = New("Cato");
             host.Do(s => { s.HostSteam(); s.Room.CreateRoom(8); });
@@ -126,13 +137,7 @@ public class SessionTests : IDisposable
 
             host.Do(s => { s.Leave(); s.HostSteam(); s.Room.CreateRoom(8); });
             Assert.Null(Join(client, s => s.JoinSteam(host.SteamId), host));
-        }
-        finally
-        {
-            Dispose();
-            _machines.Clear();
-            Environment.SetEnvironmentVariable("BOOM_STEAM_DIR", null);
-        }
+        });
     }
 
     [Fact]
@@ -218,9 +223,7 @@ public class SessionTests : IDisposable
     [Fact]
     public void QuickMatchMovesTheSmallerRoomAndItsGuestsWithTheirSeats()
     {
-        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "boom-qm-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("BOOM_STEAM_DIR", dir);
-        try
+        OnSteam(() =>
         {
             Machine big = New("Bea"), small = New("Sol"), guest = New("Gus");
             foreach (Machine h in new[] { big, small }) h.Do(s => { s.HostSteam(); s.Room.CreateRoom(8); });
@@ -241,13 +244,7 @@ public class SessionTests : IDisposable
             Assert.Equal((4, 1, true, guest.Id), (gus.Character, gus.Hat, gus.Ready, gus.OwnerMachineId));
             Assert.True(guest.Roster.IsLocal(gus.GlobalIndex));
             Assert.Equal(3, big.Roster.Machines.Count);
-        }
-        finally
-        {
-            Dispose();
-            _machines.Clear();
-            Environment.SetEnvironmentVariable("BOOM_STEAM_DIR", null);
-        }
+        });
     }
 
     [Fact]
