@@ -79,6 +79,8 @@ public class GameManager : Singleton<GameManager>
         explosionPrefab = Prefab<Explosion>("Explosion");
         explosionFirePrefab = Prefab<Explosion>("ExplosionFire");
         explosionFreezePrefab = Prefab<Explosion>("ExplosionFreeze");
+        VFXRico = Prefab<RicochetVFX>("VFXRico");
+        impactLineMini = Prefab<ImpactLine>("ImpactLineMini").gameObject;
     }
 
     internal static T Prefab<T>(string name) where T : Component
@@ -112,6 +114,10 @@ public class GameManager : Singleton<GameManager>
         var melee = new GameObject("MeleeCollider" + lobbyPlayer.playerID) { tag = "MeleeCollider" };
         melee.transform.SetParent(go.transform, false);
         melee.AddComponent<Collider2D>();
+        player.shadow = new GameObject("Shadow");
+        player.shadow.transform.SetParent(go.transform, false);
+        player.skullPFX = new GameObject("SkullPFX").AddComponent<ParticleSystem>();
+        player.skullPFX.transform.SetParent(go.transform, false);
         if (lobbyPlayer.playerType == PlayerType.Computer) go.AddComponent<PlayerAI>();
         else go.AddComponent<RewiredController>();
         if (lobbyPlayer.character != null) player.character = Instantiate(lobbyPlayer.character, go.transform, false);

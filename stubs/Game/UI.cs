@@ -55,6 +55,7 @@ public class UIManager : Singleton<UIManager>
                 model.gameObject.SetActive(false);
                 characters[i] = model.gameObject.AddComponent<Character>();
                 characters[i].characterType = (CharacterType)i;
+                characters[i].anim = model.gameObject.AddComponent<Animator>();
                 characters[i].Color = HSBColor.ToColor(new HSBColor { h = i / 8f, s = 0.6f, b = 0.9f, a = 1f });
                 characters[i].lobbySpriteHappy = new Sprite { name = "Happy" + i };
             }

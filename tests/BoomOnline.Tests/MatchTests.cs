@@ -232,6 +232,22 @@ public class MatchTests
     }
 
     [Fact]
+    public void AFireDiscsGrenadeBlowingOnTheHostIsAFireExplosionOnTheClient()
+    {
+        using var m = new Match(adapterHosts: true);
+        m.Start();
+        ExplosionFx? fx = null;
+        m.Bare.Session.Combat.ExplosionReceived += e => fx = e;
+        Player thrower = m.Player(0);
+        thrower.activePowerup = PowerupType.Explosive | PowerupType.Fire;
+
+        Assert.True(thrower.ThrowDisc());
+        m.Gm.activeDiscs.Single().grenadeInstance!.Explode();
+        m.Until(() => fx != null);
+        Assert.Equal(ExplosionKind.Fire, (ExplosionKind)fx!.Kind);
+    }
+
+    [Fact]
     public void APowerupSpawnedAndCollectedOnTheHostIsSpawnedAndCollectedOnTheClient()
     {
         using var m = new Match(adapterHosts: false);

@@ -475,13 +475,13 @@ public sealed partial class GameAdapter {
         if (combat == null) return;
         Disc disc = g.parentDisc;
         Vector3 pos = g.transform.position;
-        // Kind bytes: 0 is a plain explosion, 1 is frost and 2 is fire.
+        // Kind bytes are ExplosionKind: 0 is a plain explosion, 1 is fire and 2 is frost.
         byte kind = 0;
         bool mini = false;
         // Fire takes precedence over freeze.
         if (disc != null) {
-            if (EnumExt.HasPowerup(disc.discPowerup, PowerupType.Fire))   kind = 2;
-            else if (EnumExt.HasPowerup(disc.discPowerup, PowerupType.FROST)) kind = 1;
+            if (EnumExt.HasPowerup(disc.discPowerup, PowerupType.Fire))   kind = (byte)ExplosionKind.Fire;
+            else if (EnumExt.HasPowerup(disc.discPowerup, PowerupType.FROST)) kind = (byte)ExplosionKind.Freeze;
             mini = disc.isMiniDisc;
         }
         // 255 means the grenade has no owner; the client maps it back to null.
