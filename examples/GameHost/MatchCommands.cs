@@ -5,13 +5,14 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using BoomOnline;
 using BoomOnline.Game;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
 internal static class MatchCommands
 {
-    public const string Help = "act <object> <method> [args], move <player> <x> <y>, see";
+    public const string Help = "act <object> <method> [args], act Adapter <member> [args], move <player> <x> <y>, see";
 
     public static bool Try(string command)
     {
@@ -33,23 +34,42 @@ internal static class MatchCommands
     // Calls a method (of any visibility) on one of the object's components, as the game calls it
     // on the player's input: "act Player0 ThrowDisc", "act Game EndRound true",
     // "act Obstacle0 TakeDamage 1,0", "act Player1 CollectPowerup Powerup(Clone)#42",
-    // "act RoundEndMenu UIResponse_Continue". A returned routine runs as a coroutine.
+    // "act RoundEndMenu UIResponse_Continue". A returned routine runs as a coroutine. "Adapter" is the
+    // plug-in's adapter, as a dev console in the game calls it ("act Adapter DebugSetScoreGoal 2"),
+    // and a public flag of it is set: "act Adapter AutoFightLocal true".
     static void Act(string target, string method, string[] args)
     {
-        GameObject go = Find(target) ?? throw new ArgumentException("no object " + target);
-        foreach (Component c in go.GetComponentsInChildren<Component>(true).Where(c => c.gameObject == go))
+        GameObject? go = target == "Adapter" ? null : Find(target) ?? throw new ArgumentException("no object " + target);
+        foreach (object c in go != null ? go.GetComponentsInChildren<Component>(true).Where(c => c.gameObject == go).Cast<object>() : new object[] { Plugin.Instance.Adapter })
         {
+            if (c.GetType().GetField(method) is FieldInfo flag && args.Length == 1)
+            {
+                flag.SetValue(c, Arg(args[0], flag.FieldType));
+                Console.WriteLine($"{target} {method}: {flag.GetValue(c)}");
+                return;
+            }
             MethodInfo? m = Methods(c.GetType()).FirstOrDefault(m => m.Name == method
                 && args.Length <= m.GetParameters().Length && args.Length >= m.GetParameters().Count(p => !p.IsOptional));
             if (m == null) continue;
             object?[] values = m.GetParameters().Select((p, i) => i < args.Length ? Arg(args[i], p.ParameterType) : p.DefaultValue).ToArray();
             object? result = m.Invoke(c, values);
             if (result is IEnumerator routine && c is MonoBehaviour mb) mb.StartCoroutine(routine);
-            else if (m.ReturnType != typeof(void)) Console.WriteLine($"{target} {method}: {result}");
+            else if (m.ReturnType != typeof(void)) Console.WriteLine($"{target} {method}: {Show(result)}");
             return;
         }
         throw new ArgumentException($"no method {method} on {target}");
     }
+
+    // A value on one line: a list's or a dictionary's items, nested ones included.
+    static string Show(object? value) => value switch
+    {
+        null => "null",
+        string s => s,
+        IDictionary d => "{" + string.Join(", ", d.Keys.Cast<object>().Select(k => $"{k}: {Show(d[k])}")) + "}",
+        IEnumerable items => "[" + string.Join(", ", items.Cast<object?>().Select(Show)) + "]",
+        IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+        _ => value.ToString() ?? "",
+    };
 
     static IEnumerable<MethodInfo> Methods(Type? t)
     {
@@ -87,28 +107,36 @@ internal static class MatchCommands
         p.transform.position = new Vector3(x, y, p.transform.position.z);
     }
 
-    // The round, its points and the match's winners, the players, then the discs, decoys,
-    // powerups, floors and obstacles this machine shows.
+    // The round (its night and sudden death), its points and the match's winners, the players (with
+    // their stick and buttons while set), then the discs, decoys, powerups, floors and obstacles
+    // this machine shows.
     static void See()
     {
         GameManager? gm = Singleton<GameManager>.Instance;
+        LevelManager? lm = Singleton<LevelManager>.Instance;
         if (gm != null)
-            Console.WriteLine($"round {gm.roundNumber} ({gm.gameState}), points {string.Join(", ", gm.matchScores.Select(s => $"Player{s.Key} {s.Value.Points}"))}"
+            Console.WriteLine($"round {gm.roundNumber} ({gm.gameState}){(lm?.level?.isDarkLevel == true ? ", night" : "")}"
+                + $"{(lm?.isLevelBoundaryShrinking == true ? ", sudden death: the arena shrinks" : "")}"
+                + $", points {string.Join(", ", gm.matchScores.Select(s => $"Player{s.Key} {s.Value.Points}"))}"
                 + (gm.matchWinners.Count > 0 ? ", winners " + string.Join(" ", gm.matchWinners.Select(w => "Player" + w)) : ""));
         foreach (Player p in gm?.players.Where(p => p != null) ?? Enumerable.Empty<Player>())
             Console.WriteLine($"{p.name}{(p.GetComponent<RemotePlayerMarker>() != null ? " (remote)" : "")} {Pos(p)} {p.actorState}"
                 + $" discs {p.HasDiscs}{(p.IsShielded ? " shielded" : "")}{(p.activePowerup != 0 ? " " + p.activePowerup : "")}"
-                + $"{(p.IsDashing ? " dashing" : "")} \"{p.alertBar?.text?.text}\"{(p.awards.Count > 0 ? " awards: " + string.Join(", ", p.awards.Select(a => a.title)) : "")}");
+                + $"{(p.IsDashing ? " dashing" : "")}{(p.IsInvulnerable ? " invulnerable" : "")}{Input(p.playerInput)} \"{p.alertBar?.text?.text}\"{(p.awards.Count > 0 ? " awards: " + string.Join(", ", p.awards.Select(a => a.title)) : "")}");
         foreach (Disc d in Object.FindObjectsOfType<Disc>())
             Console.WriteLine($"{Id(d)} {Pos(d)} {d.movement} owner {(d.DiscOwner != null ? d.DiscOwner.name : "-")}");
         foreach (Decoy d in Object.FindObjectsOfType<Decoy>()) Console.WriteLine($"{Id(d)} {Pos(d)} {d.actorState}");
         foreach (Powerup b in Object.FindObjectsOfType<Powerup>()) Console.WriteLine($"{Id(b)} {Pos(b)} {b.power}");
-        Level? level = Singleton<LevelManager>.Instance?.level;
+        Level? level = lm?.level;
         if (level == null) return;
         foreach (FallingFloor f in level.allFallingFloors) Console.WriteLine($"{f.name} {f.fallState}");
         foreach (DestructableObstacle o in level.allInteractiveObstacles.OfType<DestructableObstacle>())
             Console.WriteLine($"{o.name} {(o.gameObject.activeSelf ? o.hitsLeft + " hits left" : "destroyed")}");
     }
+
+    static string Input(PlayerInput? i) => i == null ? ""
+        : (i.inputMove != Vector2.zero ? string.Format(CultureInfo.InvariantCulture, " stick ({0:0.##},{1:0.##})", i.inputMove.x, i.inputMove.y) : "")
+        + (i.inputAttack ? " attack" : "") + (i.inputDash ? " dash" : "") + (i.inputThrowHeld ? " throw held" : "") + (i.inputThrow ? " throw" : "");
 
     static string Id(Component c) => c.name + "#" + c.gameObject.GetInstanceID();
 

@@ -42,6 +42,8 @@ public class Actor : MonoBehaviour
 
     public bool IsDashing { get => _isDashing; set => _isDashing = value; }
 
+    public bool IsInvulnerable => _isInvlunerable;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Die(DeathType deathType)
     {
@@ -107,7 +109,6 @@ public class Player : Actor
     public int pendingDiscs;
     public bool hasCreatedDecoy;
     public bool IsSlimed;
-    public bool IsInvulnerable;
     public bool IsAiming;
     public bool isSpawningIn;
     public bool isShowingOff;
@@ -292,7 +293,7 @@ public class Player : Actor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShieldTakesDamage() { }
 
-    private void StopShield() { }
+    private void StopShield() => IsShielded = false;
 
     // With the teleport power, the player blinks to its last thrown disc.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -127,6 +127,9 @@ public class DestructableObstacle : InteractiveObstacle
 {
     public int hitsLeft = 3;
 
+    // A hit by a player or a disc.
+    public override void Interact(Vector2 force) => TakeDamage(force);
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TakeDamage(Vector2 force)
     {

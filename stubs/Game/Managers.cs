@@ -143,13 +143,14 @@ public class GameManager : Singleton<GameManager>
 
     // A round starts on a fresh level, over a few frames: SETUP (the arena cleared), Loading (the
     // playlist's next level), Ready (each player spawned with one disc on its (shuffled) spawn point
-    // and readied), then Playing with the round titles.
+    // and readied), then Playing with the round titles, and sudden death past its time.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PrepareRound()
     {
         StopAllCoroutines();
         gameState = GameState.SETUP;
         roundOver = false;
+        suddenDeathStarted = false;
         roundNumber++;
         foreach (Disc disc in activeDiscs) if (disc != null) Destroy(disc.gameObject);
         foreach (Decoy decoy in activeDecoys) if (decoy != null) Destroy(decoy.gameObject);
@@ -178,6 +179,12 @@ public class GameManager : Singleton<GameManager>
         yield return null;
         gameState = GameState.Playing;
         (Singleton<UIManager>.Instance?.GetMenu(UIMenuBase.MenuType.RoundTitles) as UIMenuRoundTitles)?.ShowRoundTitles();
+        // Sudden death: once the round runs past the match's sudden-death time, the arena shrinks.
+        for (float t = 0f; !roundOver && t <= (Singleton<SettingsManager>.Instance?.MatchSettings?.suddenDeathTime ?? 60f); t += Time.deltaTime)
+            yield return null;
+        if (roundOver) yield break;
+        suddenDeathStarted = true;
+        Singleton<LevelManager>.Instance?.StartShrinkingLevelBoundary(Vector3.zero, true, null);
     }
 
     // After a death: once no two opponents stand, the round is over. Each player still standing
@@ -206,12 +213,13 @@ public class GameManager : Singleton<GameManager>
         ui.PushMenu(matchEnd, true);
     }
 
-    // The round is over: the round-end screen shows the scores. A single winner ends the match; a
-    // tie plays on.
+    // The round is over: the arena stops shrinking and the round-end screen shows the scores. A
+    // single winner ends the match; a tie plays on.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void EndRound(bool showVictoryWipe)
     {
         roundOver = true;
+        Singleton<LevelManager>.Instance?.StopShrinkingLevelBoundary();
         UIManager? ui = Singleton<UIManager>.Instance;
         UIMenuBase? roundEnd = ui?.GetMenu(UIMenuBase.MenuType.RoundEnd);
         if (ui != null && roundEnd != null && ui.GetCurrentMenu() != roundEnd) ui.PushMenu(roundEnd, true);
@@ -272,8 +280,12 @@ public class LevelManager : Singleton<LevelManager>
     private float levelBoundaryShrinkTimer;
     private List<LevelAsset> matchPlaylist = new();
 
+    // While the boundary shrinks, its timer runs.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() { }
+    private void Update()
+    {
+        if (isLevelBoundaryShrinking) levelBoundaryShrinkTimer += Time.deltaTime;
+    }
 
     // The match's levels in play order: every level of the game.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -323,6 +335,9 @@ public class LevelManager : Singleton<LevelManager>
         level.allTeleportals = new[] { Place("Teleportal0", -3, 3).AddComponent<Teleportal>(), Place("Teleportal1", 3, -3).AddComponent<Teleportal>() };
         foreach (Teleportal portal in level.allTeleportals) { portal.gameObject.tag = "Teleportal"; portal.gameObject.AddComponent<Collider2D>(); }
         (level.allTeleportals[0].exit, level.allTeleportals[1].exit) = (level.allTeleportals[1], level.allTeleportals[0]);
+        level.lightingRigDay = Place("LightingRigDay", 0, 0);
+        level.lightingRigNight = Place("LightingRigNight", 0, 0);
+        level.lightingRigNight.SetActive(false);
         level.Init();
         return level;
     }
@@ -339,6 +354,7 @@ public class LevelManager : Singleton<LevelManager>
     public void StartShrinkingLevelBoundary(Vector3 targetPos, bool showMarker, Player? boundaryOwner)
     {
         isLevelBoundaryShrinking = true;
+        levelBoundaryShrinkTimer = 0f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

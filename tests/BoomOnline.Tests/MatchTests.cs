@@ -263,6 +263,18 @@ public class MatchTests
     }
 
     [Fact]
+    public void AClientsDevPowerupReachesTheHostAndItsBoxAppearsOnTheClient()
+    {
+        using var m = new Match(adapterHosts: false);
+        m.Start();
+        PowerupSyncManager host = m.Bare.Session.PowerupSync;
+        host.SpawnRequestReceived += (x, y, type) => { if (type == (ushort)PowerupType.Fire) host.HostSpawn(x, y, 255); };
+
+        m.Here(_ => m.Adapter.DebugSpawnPowerupAt(2f, 3f, (ushort)PowerupType.Fire));
+        m.Until(() => Object.FindObjectsOfType<Powerup>().Any(b => b.transform.position == new Vector3(2f, 3f, 0f)));
+    }
+
+    [Fact]
     public void FloorsAndObstaclesFollowTheHostAndALateMachineGetsTheLevelAsItStands()
     {
         using var m = new Match(adapterHosts: true);
