@@ -32,7 +32,7 @@ namespace BoomOnline
 
         public DecoySyncManager(
             BoomNet.MessageRouter router, bool isHost,
-            Action<string> log = null, Func<float> now = null)
+            Action<string> log = null, Func<float> now = null, Func<int, int, bool> isSeatOf = null)
         {
             _router = router ?? throw new ArgumentNullException(nameof(router));
             _isHost = isHost;
@@ -44,7 +44,11 @@ namespace BoomOnline
 
             if (isHost)
             {
-                router.On<DecoySpawnRequest>((conn, m) => SpawnRequestReceived?.Invoke(m.Owner));
+                // A machine asks only for its own seats' decoys.
+                router.On<DecoySpawnRequest>((conn, m) =>
+                {
+                    if (isSeatOf == null || isSeatOf(conn, m.Owner)) SpawnRequestReceived?.Invoke(m.Owner);
+                });
             }
             else
             {

@@ -402,13 +402,13 @@ namespace BoomOnline
             // Hosting blocks member joins, so LobbyId and MemberOfLobby are never both set by
             // these paths.
             if (lobbyId == 0 || lobbyId == MemberOfLobby || IsOpen) return;
-            // Cleared before the in-flight check, so a member join arriving mid-invite turns that
-            // invite's result into a plain member entry.
-            _memberJoinIsInviteAccept = false;
             // Same one-enter-at-a-time story as OnInviteAccepted above.
             if (_enterResult == null)
                 _enterResult = CallResult<LobbyEnter_t>.Create(OnLobbyEntered);
             if (_enterResult.IsActive()) return;
+            // Cleared after the in-flight check, so a member join arriving mid-invite leaves that
+            // invite's result an invite.
+            _memberJoinIsInviteAccept = false;
             _enterResult.Set(SteamMatchmaking.JoinLobby(new CSteamID(lobbyId)));
         }
 
@@ -444,8 +444,10 @@ namespace BoomOnline
                 if (fromInvite) InviteJoinResolved?.Invoke(0, LastError);
                 return;
             }
-            // The lobby is kept even on the invite path; the checks below may still reject it and
-            // only the invite-only check leaves again.
+            // A lobby sat in before is left for the new one; on the invite path the checks below
+            // may still reject the new one and leave it again.
+            if (MemberOfLobby != 0 && MemberOfLobby != result.m_ulSteamIDLobby)
+                SteamMatchmaking.LeaveLobby(new CSteamID(MemberOfLobby));
             MemberOfLobby = result.m_ulSteamIDLobby;
             _log?.Invoke($"[Room] sitting in the room's Steam lobby as a member ({MemberOfLobby})");
             if (!fromInvite) return;
@@ -456,6 +458,8 @@ namespace BoomOnline
             string version = SteamMatchmaking.GetLobbyData(stranger, KeyVersion);
             if (version != ProtocolVersion.ToString(CultureInfo.InvariantCulture))
             {
+                SteamMatchmaking.LeaveLobby(stranger);
+                MemberOfLobby = 0;
                 LastError = "room is on a different mod version (theirs " + version + ", ours " + ProtocolVersion + ")";
                 _log?.Invoke("[Room] " + LastError);
                 InviteJoinResolved?.Invoke(0, LastError);
@@ -463,12 +467,15 @@ namespace BoomOnline
             }
             if (!ulong.TryParse(hostData, NumberStyles.None, CultureInfo.InvariantCulture, out ulong host) || host == 0)
             {
+                SteamMatchmaking.LeaveLobby(stranger);
+                MemberOfLobby = 0;
                 LastError = "room entry is missing its host id";
                 _log?.Invoke("[Room] " + LastError);
                 InviteJoinResolved?.Invoke(0, LastError);
                 return;
             }
-            // Invite-only rooms accept only invites sent by the host; otherwise leave the lobby again.
+            // Invite-only rooms accept only invites sent by the host; otherwise leave the lobby again,
+            // as for the checks above.
             if (SteamMatchmaking.GetLobbyData(stranger, KeyInviteOnly) == "1" && _inviteFrom != host)
             {
                 SteamMatchmaking.LeaveLobby(stranger);

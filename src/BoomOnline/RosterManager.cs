@@ -105,6 +105,13 @@ namespace BoomOnline
             return slot != null && slot.OwnerMachineId == _localMachineId;
         }
 
+        /// <summary>Host: the seat is played on the machine at this connection.</summary>
+        public bool IsSeatOf(int conn, int globalIndex)
+        {
+            Slot slot = _roster.Get(globalIndex);
+            return slot != null && slot.OwnerPeer == conn;
+        }
+
         /// <summary>The seat is played here: this machine's, with a local index.</summary>
         public bool IsLocal(int globalIndex) => LocalOf(globalIndex) >= 0;
 

@@ -130,6 +130,7 @@ namespace BoomOnline
             // leaving the last advert up.
             bool wantLook = LookingForPlayers && !_room.InviteOnly
                             && !matchLive // no advert while a running match could take them
+                            && _qmMove == null // nor while this room moves into another
                             && free > 0; // no advert = the room reads 'full'
             _room.SetAdvert(wantLook, free, members, BuildPingLocs(dt));
         }
@@ -669,12 +670,12 @@ namespace BoomOnline
                 if (_teamsOpen) _router.Send(conn, new TeamsShow());
             };
 
-            StateSync = new StateSyncManager(_router, asHost, _log, _clock);
+            StateSync = new StateSyncManager(_router, asHost, _log, _clock, Roster.IsSeatOf);
             Combat = new CombatManager(_router, asHost, _log);
             DiscSync = new DiscSyncManager(_router, asHost, _log, _clock);
             PowerupSync = new PowerupSyncManager(_router, asHost, _log);
             WorldSync = new WorldSyncManager(_router, asHost, _log, _clock);
-            DecoySync = new DecoySyncManager(_router, asHost, _log, _clock);
+            DecoySync = new DecoySyncManager(_router, asHost, _log, _clock, Roster.IsSeatOf);
             MatchFlow = new MatchFlowManager(_router, asHost, _log);
             // The inner transport is started, not the wrapper; every handler is registered before
             // this so no early callback is missed.

@@ -25,6 +25,7 @@ namespace BoomOnline
         private readonly bool _isHost;
         private readonly Action<string> _log;
         private readonly Func<float> _now;
+        private readonly Func<int, int, bool> _isSeatOf;
 
         private uint _sent;
         private uint _recv;
@@ -40,12 +41,14 @@ namespace BoomOnline
             BoomNet.MessageRouter router,
             bool isHost,
             Action<string> log = null,
-            Func<float> now = null)
+            Func<float> now = null,
+            Func<int, int, bool> isSeatOf = null)
         {
             _router = router ?? throw new ArgumentNullException("router");
             _isHost = isHost;
             _log = log;
             _now = now;
+            _isSeatOf = isSeatOf;
 
             router.Register<PlayerStateUpdate>(MaxSamples, BoomNet.Channel.Input);
             router.Register<StateSnapshot>(25, BoomNet.Channel.State);
@@ -217,6 +220,8 @@ namespace BoomOnline
 
         private void OnPlayerState(int conn, PlayerStateUpdate msg)
         {
+            // A machine writes only its own seats.
+            if (_isSeatOf != null && !_isSeatOf(conn, msg.State.GlobalIndex)) return;
             _table[(int)msg.State.GlobalIndex] = msg.State;
             Record(msg.State, msg.SendTime);
             _recv++;

@@ -129,6 +129,15 @@ public sealed class SteamRoomTests : IDisposable
         guest.OpenInviteDialog();
         Until(() => otherResult != null, () => { As(Other); SteamAPI.RunCallbacks(); });
         Assert.Equal((0UL, "this room is invite only - only the host's invites count"), otherResult);
+
+        // Invited on to another room, the guest leaves the one it sat in.
+        As(Other);
+        other.CreateRoom(4);
+        SteamAPI.RunCallbacks();
+        other.OpenInviteDialog();
+        Until(() => guestResult != (Host, null), () => { As(Guest); SteamAPI.RunCallbacks(); });
+        Assert.Equal((Other, null), guestResult);
+        Assert.Equal(1, host.MemberCount);
     }
 
     [Fact]

@@ -358,11 +358,10 @@ namespace BoomOnline.Game {
             }
 
             _teleportScratch.Sort();
-            // Random.Range with int arguments excludes the upper bound, so this picks from index 0
-            // to Count-2 and the highest-id disc is never chosen here; with one disc, Range(0, 0)
-            // returns 0. Sorting first makes the index map to the same disc regardless of
+            // Random.Range with int arguments excludes the upper bound, so this picks any index from
+            // 0 to Count-1. Sorting first makes the index map to the same disc regardless of
             // dictionary order.
-            int picked = _teleportScratch[Random.Range(0, _teleportScratch.Count - 1)];
+            int picked = _teleportScratch[Random.Range(0, _teleportScratch.Count)];
             Disc target = FindHostDisc(picked);
             if (target == null) {
                 return;

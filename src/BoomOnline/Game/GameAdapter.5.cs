@@ -370,7 +370,7 @@ namespace BoomOnline.Game
                         if (!p.IsStunned && !p.IsFrozen) { kc.VelX = 0f; kc.VelY = 0f; }
                         ssm.StoreLocal(kc);
                     }
-                    if (host && p.actorState != Actor.ActorState.Alive)
+                    else if (host && p.actorState != Actor.ActorState.Alive)
                     {
                         var s = Capture(p, gidx);
                         s.VelX = 0f; s.VelY = 0f;
